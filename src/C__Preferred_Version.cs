@@ -9,13 +9,13 @@ using SolidWorks.Interop.sldworks;
 using SolidWorks.Interop.swconst;
 
 internal partial class Program {
-    internal static bool oz(FaceEvidence face, double[] commonOriginMm, double[] commonAxis, out CylindricalTrimmedParamDomain domain) {
+    internal static bool TryCylindricalTrimmedParamDomain(FaceEvidence face, double[] commonOriginMm, double[] commonAxis, out CylindricalTrimmedParamDomain domain) {
         domain = new CylindricalTrimmedParamDomain(0, 0, face, Array.Empty<double>(), Array.Empty<double>(), Array.Empty<double>(), Array.Empty<double>(), 1, new List<CylindricalBoundarySegment>());
         if (face.RuntimeFace == null || face.AxisPointMm == null || face.Axis == null || face.RadiusMm <= 1e-8) return false;
-        var rg = px(face.Box, commonAxis);
+        var rg = AxisInterval(face.Box, commonAxis);
         double paramStart = rg.Item1 - Vec.Dot(commonOriginMm, commonAxis), paramEnd = rg.Item2 - Vec.Dot(commonOriginMm, commonAxis);
         if (!double.IsFinite(paramStart) || !double.IsFinite(paramEnd) || paramEnd - paramStart <= 1e-8) return false;
-        var rh = ov(commonAxis); double[] u = rh.Item1, v = rh.Item2;
+        var rh = PlanarAxes(commonAxis); double[] u = rh.Item1, v = rh.Item2;
         double[] originMm = Vec.Add(face.AxisPointMm, Vec.Mul(commonAxis, Vec.Dot(Vec.Sub(commonOriginMm, face.AxisPointMm), commonAxis)));
         domain = new CylindricalTrimmedParamDomain(paramStart, paramEnd, face, commonAxis, originMm, u, v, pa(face), pb(face, commonOriginMm, commonAxis, u, v));
         return true;
@@ -25,11 +25,11 @@ internal partial class Program {
         var result = new List<CylindricalBoundarySegment>();
         if (face.RuntimeFace == null) return result;
         try {
-            foreach (object loopObject in qm(((IFace2)face.RuntimeFace).GetLoops()!)) {
+            foreach (object loopObject in AsObjectArray(((IFace2)face.RuntimeFace).GetLoops()!)) {
                 if (loopObject is not Loop2 loop) continue;
-                foreach (object edgeObject in qm(((ILoop2)loop).GetEdges()!)) {
+                foreach (object edgeObject in AsObjectArray(((ILoop2)loop).GetEdges()!)) {
                     if (edgeObject is not Edge edge) continue;
-                    var param = qv(() => ((IEdge)edge).GetCurveParams3(), null);
+                    var param = Safe(() => ((IEdge)edge).GetCurveParams3(), null);
                     if (param == null) continue;
                     double tMin = ((ICurveParamData)param).UMinValue, tMax = ((ICurveParamData)param).UMaxValue;
                     if (!double.IsFinite(tMin) || !double.IsFinite(tMax)) continue;
@@ -38,10 +38,10 @@ internal partial class Program {
                     for (int sampleIndex = 0; sampleIndex <= sampleCount; sampleIndex++) {
                         double fraction = sampleIndex / (double)sampleCount;
                         double parameter = tMin + (tMax - tMin) * fraction;
-                        double[] point = qn(qv(() => ((IEdge)edge).Evaluate2(parameter, 0), null));
+                        double[] point = ToDoubleArray(Safe(() => ((IEdge)edge).Evaluate2(parameter, 0), null));
                         if (point.Length < 3) continue;
                         double[] pointMm = [point[0] * 1000, point[1] * 1000, point[2] * 1000];
-                        double[] worldPointMm = qp(face.AssemblyTransformSnapshot, pointMm);
+                        double[] worldPointMm = TransformPoint(face.AssemblyTransformSnapshot, pointMm);
                         if (!pc(worldPointMm, commonOriginMm, commonAxis, u, v, out CylindricalBoundaryPoint boundary)) continue;
                         boundary.PointMm = worldPointMm;
                         if (previous.HasValue && Vec.Norm(Vec.Sub(boundary.PointMm, previous.Value.PointMm)) > 1e-7) {
@@ -65,7 +65,7 @@ internal partial class Program {
         point = new CylindricalBoundaryPoint(pj(Math.Atan2(Vec.Dot(radial, v), Vec.Dot(radial, u))), axial, pointMm);
         return true;
     }
-    internal static List<AngularInterval> pd(CylindricalTrimmedParamDomain domain, double axialMm) {
+    internal static List<AngularInterval> TrimmedCylindricalAngularIntervalsAtAxial(CylindricalTrimmedParamDomain domain, double axialMm) {
         const double twoPi = Math.PI * 2;
         var candidates = new List<double>(domain.BoundarySegments.Count + 10) { 0, twoPi };
         for (int sample = 1; sample < 8; sample++) candidates.Add(twoPi * sample / 8);
@@ -98,17 +98,17 @@ internal partial class Program {
     }
     internal static double pf(FaceEvidence face, double[] assemblyPointMm) {
         if (face.RuntimeFace == null) return double.PositiveInfinity;
-        double[] localPointMm = qq(face.AssemblyTransformSnapshot, assemblyPointMm);
-        double[] closest = qn(qv(() => ((IFace2)face.RuntimeFace).GetClosestPointOn(localPointMm[0] / 1000, localPointMm[1] / 1000, localPointMm[2] / 1000), null));
+        double[] localPointMm = InverseTransformPoint(face.AssemblyTransformSnapshot, assemblyPointMm);
+        double[] closest = ToDoubleArray(Safe(() => ((IFace2)face.RuntimeFace).GetClosestPointOn(localPointMm[0] / 1000, localPointMm[1] / 1000, localPointMm[2] / 1000), null));
         double error = pg(face, assemblyPointMm, closest);
         if (error <= 0.03 || face.AssemblyTransformSnapshot.Length < 13) return error;
-        double[] closestWorld = qn(qv(() => ((IFace2)face.RuntimeFace).GetClosestPointOn(assemblyPointMm[0] / 1000, assemblyPointMm[1] / 1000, assemblyPointMm[2] / 1000), null));
+        double[] closestWorld = ToDoubleArray(Safe(() => ((IFace2)face.RuntimeFace).GetClosestPointOn(assemblyPointMm[0] / 1000, assemblyPointMm[1] / 1000, assemblyPointMm[2] / 1000), null));
         return Math.Min(error, pg(face, assemblyPointMm, closestWorld));
     }
     internal static double pg(FaceEvidence face, double[] assemblyPointMm, double[] closest) {
         if (closest.Length < 3) return double.PositiveInfinity;
         double[] localMm = [closest[0] * 1000, closest[1] * 1000, closest[2] * 1000];
-        double[] worldMm = qp(face.AssemblyTransformSnapshot, localMm);
+        double[] worldMm = TransformPoint(face.AssemblyTransformSnapshot, localMm);
         return Math.Min(Vec.Norm(Vec.Sub(assemblyPointMm, worldMm)), Vec.Norm(Vec.Sub(assemblyPointMm, localMm)));
     }
     internal static List<AngularInterval> ph(List<AngularInterval> intervals) {
@@ -128,7 +128,7 @@ internal partial class Program {
         merged.Add(current);
         return merged;
     }
-    internal static bool pi(
+    internal static bool AngularIntervalLists2D(
         IReadOnlyList<AngularInterval> a,
         IReadOnlyList<AngularInterval> b) {
         foreach (AngularInterval left in a)
@@ -141,10 +141,10 @@ internal partial class Program {
     }
     internal static double pj(double angle) { const double twoPi = Math.PI * 2; angle %= twoPi; return angle < 0 ? angle + twoPi : angle; }
     internal static double pk(double angle) { const double twoPi = Math.PI * 2; angle %= twoPi; if (angle > Math.PI) angle -= twoPi; else if (angle < -Math.PI) angle += twoPi; return angle; }
-    internal static List<double[]> pl(FaceTriangleMm triangle, double[] u, double[] v) { const int count = 3; var result = new List<double[]>(count); CollectionsMarshal.SetCount(result, count); Span<double[]> span = CollectionsMarshal.AsSpan(result); span[0] = [Vec.Dot(triangle.A, u), Vec.Dot(triangle.A, v)]; span[1] = [Vec.Dot(triangle.B, u), Vec.Dot(triangle.B, v)]; span[2] = [Vec.Dot(triangle.C, u), Vec.Dot(triangle.C, v)]; return result; }
-    internal static (double MinU, double MaxU, double MinV, double MaxV) pm(IReadOnlyList<double[]> polygon) => (polygon.Min(point => point[0]), polygon.Max(point => point[0]), polygon.Min(point => point[1]), polygon.Max(point => point[1]));
-    internal static bool pn((double MinU, double MaxU, double MinV, double MaxV) a, (double MinU, double MaxU, double MinV, double MaxV) b, double tolerance) => a.MaxU + tolerance >= b.MinU && b.MaxU + tolerance >= a.MinU && a.MaxV + tolerance >= b.MinV && b.MaxV + tolerance >= a.MinV;
-    internal static double po(IReadOnlyList<double[]> subject, IReadOnlyList<double[]> clip) {
+    internal static List<double[]> TriangleInPlaneBasis(FaceTriangleMm triangle, double[] u, double[] v) { const int count = 3; var result = new List<double[]>(count); CollectionsMarshal.SetCount(result, count); Span<double[]> span = CollectionsMarshal.AsSpan(result); span[0] = [Vec.Dot(triangle.A, u), Vec.Dot(triangle.A, v)]; span[1] = [Vec.Dot(triangle.B, u), Vec.Dot(triangle.B, v)]; span[2] = [Vec.Dot(triangle.C, u), Vec.Dot(triangle.C, v)]; return result; }
+    internal static (double MinU, double MaxU, double MinV, double MaxV) PolygonBoundsUv(IReadOnlyList<double[]> polygon) => (polygon.Min(point => point[0]), polygon.Max(point => point[0]), polygon.Min(point => point[1]), polygon.Max(point => point[1]));
+    internal static bool UvBoundingBoxesOverlap((double MinU, double MaxU, double MinV, double MaxV) a, (double MinU, double MaxU, double MinV, double MaxV) b, double tolerance) => a.MaxU + tolerance >= b.MinU && b.MaxU + tolerance >= a.MinU && a.MaxV + tolerance >= b.MinV && b.MaxV + tolerance >= a.MinV;
+    internal static double ConvexIntersectionArea(IReadOnlyList<double[]> subject, IReadOnlyList<double[]> clip) {
         var output = subject.Select(point => point.ToArray()).ToList(); double clipSign = pp(clip) >= 0 ? 1 : -1;
         for (int edgeIndex = 0; edgeIndex < clip.Count && output.Count > 0; edgeIndex++) {
             double[] edgeA = clip[edgeIndex], edgeB = clip[(edgeIndex + 1) % clip.Count]; var input = output; output = new List<double[]>();
@@ -164,7 +164,7 @@ internal partial class Program {
         double denominator = (b[0] - a[0]) * (d[1] - c[1]) - (b[1] - a[1]) * (d[0] - c[0]); if (Math.Abs(denominator) < 1e-12) { intersection = Array.Empty<double>(); return false; }
         double t = ((c[0] - a[0]) * (d[1] - c[1]) - (c[1] - a[1]) * (d[0] - c[0])) / denominator; intersection = [a[0] + t * (b[0] - a[0]), a[1] + t * (b[1] - a[1])]; return true;
     }
-    internal static double ps(FaceEvidence a, FaceEvidence b) { double ab = pt(a.SamplePointsMm, b.TrianglesMm), ba = pt(b.SamplePointsMm, a.TrianglesMm); return Math.Min(ab, ba); }
+    internal static double PlanarDistanceMm(FaceEvidence a, FaceEvidence b) { double ab = pt(a.SamplePointsMm, b.TrianglesMm), ba = pt(b.SamplePointsMm, a.TrianglesMm); return Math.Min(ab, ba); }
     internal static double pt(IReadOnlyList<double[]> samples, IReadOnlyList<FaceTriangleMm> triangles) {
         double best = double.PositiveInfinity;
         foreach (double[] point in samples) foreach (FaceTriangleMm triangle in triangles) { double distance = pw(point, triangle.A, triangle.B, triangle.C); if (distance < best) best = distance; }
@@ -179,32 +179,32 @@ internal partial class Program {
         double va = d3 * d6 - d5 * d4; if (va <= 0 && d4 - d3 >= 0 && d5 - d6 >= 0) { double[] bc = Vec.Sub(c, b); double[] closest = Vec.Add(b, Vec.Mul(bc, (d4 - d3) / (d4 - d3 + (d5 - d6)))); double[] delta = Vec.Sub(point, closest); return Vec.Dot(delta, delta); }
         double denominator = 1 / (va + vb + vc); double[] projection = Vec.Add(a, Vec.Add(Vec.Mul(ab, vb * denominator), Vec.Mul(ac, vc * denominator))); double[] finalDelta = Vec.Sub(point, projection); return Vec.Dot(finalDelta, finalDelta);
     }
-    internal static (double Min, double Max) px(Box box, double[] axis) { var values = pz(box).Select(point => Vec.Dot(point, axis)).ToList(); return (values.Min(), values.Max()); }
-    internal static double py(double[] pointA, double[] axisA, double[] pointB) { double[] delta = Vec.Sub(pointB, pointA); double[] perpendicular = Vec.Mul(axisA, Vec.Dot(delta, axisA)); return Vec.Norm(Vec.Sub(delta, perpendicular)); }
+    internal static (double Min, double Max) AxisInterval(Box box, double[] axis) { var values = pz(box).Select(point => Vec.Dot(point, axis)).ToList(); return (values.Min(), values.Max()); }
+    internal static double DistancePointToAxis(double[] pointA, double[] axisA, double[] pointB) { double[] delta = Vec.Sub(pointB, pointA); double[] perpendicular = Vec.Mul(axisA, Vec.Dot(delta, axisA)); return Vec.Norm(Vec.Sub(delta, perpendicular)); }
     internal static IEnumerable<double[]> pz(Box b) {
         for (int xi = 0; xi < 2; xi++)
         for (int yi = 0; yi < 2; yi++)
         for (int zi = 0; zi < 2; zi++)
-            yield return [xi == 0 ? b.MinXMm : b.MaxXMm,yi == 0 ? b.MinYMm : b.MaxYMm,zi == 0 ? b.MinZMm : b.MaxZMm];
+            yield return [xi == 0 ? b.XMin : b.XMax,yi == 0 ? b.YMin : b.YMax,zi == 0 ? b.ZMin : b.ZMax];
     }
-    internal static string qa(string name, string path) {
+    internal static string ClassifyComponent(string name, string path) {
         string fileName = Path.GetFileNameWithoutExtension(path), text = (name + " " + fileName).ToLowerInvariant();
-        if (qh(text, "小臂关节装配2", "小臂关节装配2")) return "unknown";
-        if (qh(text, "小臂关节装配2", "小臂关节装配2")) {
+        if (ContainsAny(text, "小臂关节装配2", "小臂关节装配2")) return "unknown";
+        if (ContainsAny(text, "小臂关节装配2", "小臂关节装配2")) {
             return "purchased_motor_reducer_assembly";
         }
         bool compositeMechanism = qi(text);
-        if (!compositeMechanism && qh(text, "轴承", "bearing")) return "bearing";
-        if (!compositeMechanism && qh(text, "电机", "马达", "伺服", "motor", "servo")) return "purchased_motor";
-        if (!compositeMechanism && qh(text, "减速器", "减速机", "减速电机", "reducer", "gearbox", "gear motor")) return "purchased_reducer";
-        if (qh(text, "套筒", "轴套", "衬套", "sleeve", "bushing")) return "sleeve";
-        if (qh(text, "窥视孔盖", "inspection cover", "peephole cover")) return "inspection_cover";
-        if (qh(text, "端盖", "end cap", "end cover", "cover")) return "end_cap";
-        if (qh(text, "箱体", "机座", "孔座", "housing", "case")) return "housing";
-        if (qh(text, "轴", "shaft")) return "shaft";
+        if (!compositeMechanism && ContainsAny(text, "轴承", "bearing")) return "bearing";
+        if (!compositeMechanism && ContainsAny(text, "电机", "马达", "伺服", "motor", "servo")) return "purchased_motor";
+        if (!compositeMechanism && ContainsAny(text, "减速器", "减速机", "减速电机", "reducer", "gearbox", "gear motor")) return "purchased_reducer";
+        if (ContainsAny(text, "套筒", "轴套", "衬套", "sleeve", "bushing")) return "sleeve";
+        if (ContainsAny(text, "窥视孔盖", "inspection cover", "peephole cover")) return "inspection_cover";
+        if (ContainsAny(text, "端盖", "end cap", "end cover", "cover")) return "end_cap";
+        if (ContainsAny(text, "箱体", "机座", "孔座", "housing", "case")) return "housing";
+        if (ContainsAny(text, "轴", "shaft")) return "shaft";
         return "unknown";
     }
-    internal static bool qb(string name, string path, IReadOnlyList<string> hints) {
+    internal static bool IsUserPurchasedComponent(string name, string path, IReadOnlyList<string> hints) {
         if (hints.Count == 0) return false;
         string ordinal = Path.GetFileNameWithoutExtension(path);
         string[] candidates = [
@@ -226,7 +226,7 @@ internal partial class Program {
         return rootA ^ rootB;
     }
     internal static bool qd(string name, string path, IReadOnlyList<string> roots) {
-        if (qb(name, path, roots)) return true;
+        if (IsUserPurchasedComponent(name, path, roots)) return true;
         string[] candidates = [
             qg(name),
             qg(qe(name)),
@@ -256,10 +256,10 @@ internal partial class Program {
     }
     internal static string qf(string value) => new([.. value.Trim().ToLowerInvariant().Where(ch => !char.IsWhiteSpace(ch) && ch != '-' && ch != '_' && ch != '/' && ch != '\\')]);
     internal static string qg(string value) => new([.. (value ?? "").Trim().Replace('\\', '/').ToLowerInvariant().Where(ch => !char.IsWhiteSpace(ch))]);
-    internal static bool qh(string value, params string[] tokens) {
+    internal static bool ContainsAny(string value, params string[] tokens) {
         return tokens.Any(t => value.Contains(t, StringComparison.OrdinalIgnoreCase));
     }
-    internal static bool qi(string value) => qh(value,
+    internal static bool qi(string value) => ContainsAny(value,
         "连接件", "连接臂", "连接法兰", "法兰", "支架", "安装座",
         "安装板", "固定板", "外壳", "壳体", "端盖", "机座", "座", "臂", "板",
         "connector", "adapter", "flange", "bracket", "mount", "mounting",

@@ -38,7 +38,7 @@ internal partial class Program
         IReadOnlyList<string> purchasedVisibilityRoots)
     {
         return purchasedVisibilityRoots.FirstOrDefault(
-            root => ComponentNameMatchesBomKey(componentName, root))
+            root => IsSameOrSubInstance(componentName, root))
             ?? componentName;
     }
 
@@ -50,7 +50,7 @@ internal partial class Program
             root => !componentName.Equals(
                 root,
                 StringComparison.OrdinalIgnoreCase)
-                && ComponentNameMatchesBomKey(componentName, root));
+                && IsSameOrSubInstance(componentName, root));
     }
 
     internal static List<Component2> ComponentsInVisibilityGroup(
@@ -58,7 +58,7 @@ internal partial class Program
         string visibilityGroupName)
     {
         return components
-            .Where(component => ComponentNameMatchesBomKey(
+            .Where(component => IsSameOrSubInstance(
                 Safe(() => ((IComponent2)component).Name2, ""),
                 visibilityGroupName))
             .ToList();
@@ -68,7 +68,7 @@ internal partial class Program
         IReadOnlyList<Component2> components)
     {
         var boxes = components
-            .Select(TryGetComponentBoundingBox)
+            .Select(ComponentBoxMmFromSolidWorks)
             .Where(box => box.HasValue)
             .Select(box => box!.Value)
             .ToList();
@@ -90,7 +90,7 @@ internal partial class Program
             object bodies = raw.GetBodies3(
                 (int)swBodyType_e.swSolidBody,
                 out object bodyInfo);
-            return ObjectArray(bodies)
+            return AsObjectArray(bodies)
                 .OfType<Body2>()
                 .ToList();
         }
@@ -174,7 +174,7 @@ internal partial class Program
     {
         var surface = Safe(() => face.GetSurface() as Surface);
         if (surface == null) return null;
-        var raw = DoubleArray(Safe(() => face.GetBox()))
+        var raw = ToDoubleArray(Safe(() => face.GetBox()))
             .Take(6)
             .Select(v => v * 1000)
             .ToArray();
@@ -204,7 +204,7 @@ internal partial class Program
         };
         if (Safe(() => surface.IsCylinder()))
         {
-            var raw2 = DoubleArray(RawParams(surface, "CylinderParams"));
+            var raw2 = ToDoubleArray(Prop(surface, "CylinderParams"));
             if (raw2.Length >= 7)
             {
                 evidence.Kind = "cylinder";
@@ -217,7 +217,7 @@ internal partial class Program
                 var transformedAxis =
                     component == null
                         ? localAxis
-                        : TransformDirection(transformSnapshot, localAxis);
+                        : TransformVector(transformSnapshot, localAxis);
                 evidence.Axis = Vec.Normalize(transformedAxis);
                 evidence.RadiusMm = raw2[6] * 1000;
             }
@@ -225,14 +225,14 @@ internal partial class Program
         else if (Safe(() => surface.IsPlane()))
         {
             evidence.Kind = "plane";
-            var raw2 = DoubleArray(RawParams(surface, "PlaneParams"));
+            var raw2 = ToDoubleArray(Prop(surface, "PlaneParams"));
             if (raw2.Length >= 6)
             {
                 double[] localNormal = { raw2[0], raw2[1], raw2[2] };
                 var transformedNormal =
                     component == null
                         ? localNormal
-                        : TransformDirection(transformSnapshot, localNormal);
+                        : TransformVector(transformSnapshot, localNormal);
                 evidence.Normal = Vec.Normalize(transformedNormal);
                 evidence.RootPointMm =
                     component == null
@@ -252,7 +252,7 @@ internal partial class Program
         int maxSamples = 320,
         Box? expectedAssemblyBox = null)
     {
-        var tess = DoubleArray(Safe(() => face.GetTessellation(null)));
+        var tess = ToDoubleArray(Safe(() => face.GetTessellation(null)));
         if (tess.Length < 9) return new FaceTessellation(
             new List<double[]>(),
             new List<FaceTriangleMm>());
@@ -418,13 +418,13 @@ internal partial class Program
         var lower = components.FirstOrDefault(c => ContainsAny(c.Name, "下箱体", "下"));
         if (upper?.BoundingBox != null && lower?.BoundingBox != null)
         {
-            var delta = Vec.Sub(BoxCenter(upper.BoundingBox.Value), BoxCenter(lower.BoundingBox.Value));
-            var axisIndex = DominantIndex(delta);
-            vertical = UnitAxis(axisIndex, Math.Sign(delta[axisIndex]) == 0 ? 1 : Math.Sign(delta[axisIndex]));
+            var delta = Vec.Sub(BoundsCenterMm(upper.BoundingBox.Value), BoundsCenterMm(lower.BoundingBox.Value));
+            var axisIndex = LargestAbsoluteComponentIndex(delta);
+            vertical = CoordinateNormalVector(axisIndex, Math.Sign(delta[axisIndex]) == 0 ? 1 : Math.Sign(delta[axisIndex]));
         }
         else
         {
-            var box = AssemblyBounds(components);
+            var box = Union(components);
             var candidates = new[]
             {
                 new { Axis = new double[] { 1, 0, 0 }, Span = box.XMax - box.XMin },
@@ -461,7 +461,7 @@ internal partial class Program
             {
                 var b = components[j];
                 if (a.BoundingBox.HasValue && b.BoundingBox.HasValue
-                    && !BoxesPotentiallyTouch(
+                    && !HasOverlappingAabb(
                         a.BoundingBox.Value,
                         b.BoundingBox.Value,
                         5.0))
@@ -488,11 +488,11 @@ internal partial class Program
                 {
                     foreach (var fb in b.Faces)
                     {
-                        var boxesNearEachOther = BoxesPotentiallyTouch(
+                        var boxesNearEachOther = HasOverlappingAabb(
                             fa.Box, fb.Box, 1.0);
                         if (boxesNearEachOther)
                         {
-                            var contact = DeriveAssemblyFaceContact(
+                            var contact = DetectPlanarFaceContact(
                                 a, fa, b, fb, frame);
                             if (contact != null)
                             {
@@ -506,13 +506,13 @@ internal partial class Program
                         if (bothCylindrical) cylindrical++;
 
                         var cheapCylindricalCandidate =
-                            IsCheapCoincidentCylinderCandidate(fa, fb);
+                            HasOverlappingCylindrical(fa, fb);
                         if (cheapCylindricalCandidate) cheapCandidates++;
                         if (bothCylindrical
                             && (boxesNearEachOther || cheapCylindricalCandidate))
                         {
                             var contact =
-                                DeriveOccludedCylindricalContactAssociation(
+                                DetectCylindricalFaceContactWithReason(
                                     a, fa, b, fb, frame,
                                     out var rejectReason);
                             if (contact != null)
@@ -525,7 +525,7 @@ internal partial class Program
                                         $"a={a.Name}:face_{fa.FaceIndex}; " +
                                         $"b={b.Name}:face_{fb.FaceIndex}; " +
                                         $"radius={fa.RadiusMm:F4}/{fb.RadiusMm:F4}mm; " +
-                                        $"axis_distance={AxialLineDistance(fa.AxisPointMm!, fa.Axis!, fb.AxisPointMm!):F4}mm; " +
+                                        $"axis_distance={DistancePointToAxis(fa.AxisPointMm!, fa.Axis!, fb.AxisPointMm!):F4}mm; " +
                                         $"axial_overlap={contact.AxialOverlapMm:F3}mm; " +
                                         $"method={contact.VerificationMethod}");
                                 }
@@ -540,7 +540,7 @@ internal partial class Program
                                         $"a={a.Name}:face_{fa.FaceIndex}; " +
                                         $"b={b.Name}:face_{fb.FaceIndex}; " +
                                         $"radius={fa.RadiusMm:F4}/{fb.RadiusMm:F4}mm; " +
-                                        $"axis_distance={AxialLineDistance(fa.AxisPointMm!, fa.Axis!, fb.AxisPointMm!):F4}mm; " +
+                                        $"axis_distance={DistancePointToAxis(fa.AxisPointMm!, fa.Axis!, fb.AxisPointMm!):F4}mm; " +
                                         $"reason={rejectReason}");
                                 }
                             }
@@ -583,7 +583,7 @@ internal partial class Program
             int faceIndex,
             FaceProcessAnnotation annotation)
         {
-            var key = FaceKey(component, faceIndex);
+            var key = FaceProcessKey(component, faceIndex);
             if (!result.TryGetValue(key, out var current)
                 || ConfidenceRank(annotation.ProcessConfidence)
                 > ConfidenceRank(current.ProcessConfidence))

@@ -25,4 +25,4 @@ internal sealed record CylindricalTrimmedParamDomain(
     double NormalSense,
     List<CylindricalBoundarySegment> BoundarySegments);
 
-internal readonly record struct CylindricalBoundaryPoint(double ThetaRadians, double AxialMm, double[] PointMm);
+internal record struct CylindricalBoundaryPoint(double ThetaRadians, double AxialMm, double[] PointMm);

@@ -60,12 +60,12 @@ internal partial class Program
         }
         return faces.Where(face =>
             {
-                double[] raw = ToDoubles(SafeCom<object?>(() => ((IFace2)face.Face).GetBox(), null)).Take(6).Select(value => value * 1000.0).ToArray();
+                double[] raw = ToDoubleArray(Safe<object?>(() => ((IFace2)face.Face).GetBox(), null)).Take(6).Select(value => value * 1000.0).ToArray();
                 if (raw.Length < 6)
                 {
                     return false;
                 }
-                double[] absolute = face.OwnerComponent is null ? raw : MathUtilityTransformPoints(mathUtility, face.OwnerComponent, raw);
+                double[] absolute = face.OwnerComponent is null ? raw : ComponentTransformedBox(mathUtility, face.OwnerComponent, raw);
                 return absolute.Length >= 6 && IsInside(
                     Box.FromArray(absolute),
                     componentBox.Value,
@@ -101,7 +101,7 @@ internal partial class Program
             return [];
         }
 
-        SelectionMgr? selectionManager = SafeCom<SelectionMgr?>(() => ((IModelDoc2)doc).SelectionManager as SelectionMgr, null);
+        SelectionMgr? selectionManager = Safe<SelectionMgr?>(() => ((IModelDoc2)doc).SelectionManager as SelectionMgr, null);
         if (selectionManager is null)
         {
             return [];
@@ -214,8 +214,8 @@ internal partial class Program
             {
                 double upFraction = (upIndex + 0.5) / grid;
                 double upValue = Lerp(minUp, maxUp, upFraction);
-                double[] origin = Vec.Add(Vec.Add(Vec.Multiply(right, rightValue), Vec.Multiply(up, upValue)), Vec.Multiply(viewDirection, 5000.0));
-                yield return (origin, Vec.Normalize(Vec.Multiply(viewDirection, -1.0)));
+                double[] origin = Vec.Add(Vec.Add(Vec.Mul(right, rightValue), Vec.Mul(up, upValue)), Vec.Mul(viewDirection, 5000.0));
+                yield return (origin, Vec.Normalize(Vec.Mul(viewDirection, -1.0)));
             }
         }
     }
@@ -308,11 +308,11 @@ internal partial class Program
         {
             return true;
         }
-        string aName = SafeCom(() => ((IComponent2)a).Name2, "");
-        string bName = SafeCom(() => ((IComponent2)b).Name2, "");
-        string aPath = SafeCom(() => ((IComponent2)a).GetPathName(), "");
-        string bPath = SafeCom(() => ((IComponent2)b).GetPathName(), "");
-        return ComponentMatches(aName, bName, aPath, bPath);
+        string aName = Safe(() => ((IComponent2)a).Name2, "");
+        string bName = Safe(() => ((IComponent2)b).Name2, "");
+        string aPath = Safe(() => ((IComponent2)a).GetPathName(), "");
+        string bPath = Safe(() => ((IComponent2)b).GetPathName(), "");
+        return IsSameComponentReference(aName, bName, aPath, bPath);
     }
 
     private static IntPtr ComIdentity(object? value)
@@ -349,7 +349,7 @@ internal partial class Program
         try
         {
             object rawBox = ((dynamic)component).GetBox(false, false);
-            double[] raw = ToDoubles(rawBox).Take(6).Select(v => v * 1000.0).ToArray();
+            double[] raw = ToDoubleArray(rawBox).Take(6).Select(v => v * 1000.0).ToArray();
             if (raw.Length < 6 || raw.Any(v => double.IsNaN(v) || double.IsInfinity(v)))
             {
                 return null;
@@ -422,8 +422,8 @@ internal partial class Program
         FaceEvidence a,
         FaceEvidence b)
     {
-        EnsureTrimmedPatchSample(a);
-        EnsureTrimmedPatchSample(b);
+        EnsureFaceTessellation(a);
+        EnsureFaceTessellation(b);
         if (a.TrianglesMm.Count == 0 || b.TrianglesMm.Count == 0 || a.Normal is null)
         {
             return TrimmedPatchVerification.Unverified("planar_trimmed_mesh_unavailable");

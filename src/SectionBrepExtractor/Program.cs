@@ -1,3 +1,5 @@
+internal partial class Program
+{
 static List<HoleFeatureGroup> BuildHoleFeatureGroups(
     List<AssemblyFaceEvidence> holeFaces,
     AssemblyFrameEvidence? frame)
@@ -160,7 +162,7 @@ static bool TryAnalyzeCircularPattern(
     }
 
     var axis = Vec.Normalize(patternAxis);
-    var (u, v) = BuildPerpendicularAxes(axis);
+    var (u, v) = PlanarAxes(axis);
     var axisParameter = members.Average(f => Vec.Dot(f.CenterMm, axis));
     var coordinatesU = members.Select(f => Vec.Dot(f.CenterMm, u)).ToList();
     var coordinatesV = members.Select(f => Vec.Dot(f.CenterMm, v)).ToList();
@@ -183,7 +185,7 @@ static bool TryAnalyzeCircularPattern(
         return false;
     }
 
-    var axisAligned = members.Count(f => SameOrientation(f.Axis, axis, 0.85));
+    var axisAligned = members.Count(f => IsAxisParallel(f.Axis, axis, 0.85));
     var radialAligned = members.Count(f =>
     {
         var radial = Vec.Sub(f.CenterMm, center);
@@ -291,7 +293,7 @@ static string AxisKey(double[] axis)
 
 static Canonical2DStructureGraph BuildCanonical2DStructureGraph(SectionPlaneEvidence plane, List<SectionBodyEvidence> bodies)
 {
-    var section = BuildCanonicalSectionBrep(plane, bodies);
+    var section = BuildSectionModel(plane, bodies);
     var graph = new Canonical2DStructureGraph
     {
         Source = new Canonical2DSource
@@ -306,9 +308,9 @@ static Canonical2DStructureGraph BuildCanonical2DStructureGraph(SectionPlaneEvid
             Type = e.Kind,
             Start = e.Start,
             End = e.End,
-            Owner = StringAttr(e, "component"),
+            Owner = GetString(e, "component"),
             Role = "unknown",
-            SourceEntity = StringAttr(e, "provenance"),
+            SourceEntity = GetString(e, "provenance"),
             Attributes = e.Attributes
         }).ToList(),
         Annotations = new List<Canonical2DAnnotation>()
@@ -318,7 +320,7 @@ static Canonical2DStructureGraph BuildCanonical2DStructureGraph(SectionPlaneEvid
     {
         graph.Regions.Add(new Canonical2DRegion
         {
-            Id = "region_" + SafeKey(ownerGroup.Key),
+            Id = "region_" + Slug(ownerGroup.Key),
             Owner = ownerGroup.Key,
             Role = "material_region",
             EdgeRefs = ownerGroup.Select(e => e.Id).ToList()
@@ -351,8 +353,8 @@ static Canonical2DStructureGraph BuildCanonical2DStructureGraph(SectionPlaneEvid
         }
     }
 
-    graph.Relations.AddRange(InferSharedSegmentRelations(graph.Edges));
-    foreach (var edge in FindSections2DOuterEdges(graph.Edges))
+    graph.Relations.AddRange(DetectCoincidentEdgeRelations(graph.Edges));
+    foreach (var edge in SelectOuterBoundaryEdges(graph.Edges))
     {
         edge.Role = "outer_boundary_candidate";
         graph.Relations.Add(new Canonical2DRelation
@@ -368,4 +370,5 @@ static Canonical2DStructureGraph BuildCanonical2DStructureGraph(SectionPlaneEvid
     }
 
     return graph;
+}
 }

@@ -231,7 +231,7 @@ internal partial class Program {
         var points = BoxCorners(Box.FromArray(bboxMm)).Select(p => ComponentTransformedPoint(mathUtility, component, p)).ToList();
         return new[] { points.Min(p => p[0]), points.Min(p => p[1]), points.Min(p => p[2]), points.Max(p => p[0]), points.Max(p => p[1]), points.Max(p => p[2]) };
     }
-    internal static T Safe<T>(Func<T> func, T fallback)
+    internal static T Safe<T>(Func<T> func, T fallback = default!)
     {
         try { return func(); } catch { return fallback; }
     }
@@ -297,11 +297,11 @@ internal partial class Program {
     internal static IEnumerable<(double[] Origin, double[] Direction)> ComponentViewRays(Box box, double[] viewDirection)
     {
         var view = Vec.Normalize(viewDirection);
-        var (a, b) = BasisForDirection(view);
+        var (a, b) = PlanarAxes(view);
         var corners = BoxCornerList(box);
-        var p1 = ProjectionRange(corners, a);
-        var p2 = ProjectionRange(corners, b);
-        var p3 = ProjectionRange(corners, view);
+        var p1 = Extent1D(corners, a);
+        var p2 = Extent1D(corners, b);
+        var p3 = Extent1D(corners, view);
         var depth = p3.Max + 30.0;
         for (var i = 0; i <= 8; i++)
         {

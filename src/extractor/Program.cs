@@ -157,7 +157,7 @@ internal partial class Program
 		}
 		sketch.Vertices = vertexIndex.Values.OrderBy((SketchVertex v) => v.Id, StringComparer.OrdinalIgnoreCase).ToList();
 		NormalizeSketchCoordinates(sketch);
-		sketch.Loops = lv(sketch);
+		sketch.Loops = BuildProfileLoops(sketch);
 		sketch.Paths = BuildSketchPaths(sketch);
 		foreach (Canonical2DRegion region in structureGraph.Regions)
 		{
@@ -171,7 +171,7 @@ internal partial class Program
 					.ToList()
 			});
 		}
-		sketch.Dimensions = lw(sketch, structureGraph.Relations);
+		sketch.Dimensions = BuildMeasuredDimensions(sketch, structureGraph.Relations);
 		sketch.Dimensions.AddRange(BuildGlobalExtentDimensions(sketch));
 		return sketch;
 	}

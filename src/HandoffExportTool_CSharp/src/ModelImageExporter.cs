@@ -720,7 +720,7 @@ internal static class ModelImageExporter
         var selectedFaces = new List<Face2>();
         try
         {
-            if (doc is not PartDoc)
+            if (doc is not SolidWorks.Interop.sldworks.PartDoc)
             {
                 throw new InvalidOperationException("Feature highlight images currently require a direct part document.");
             }

@@ -295,7 +295,7 @@ partial class Program
             sw = GetSolidWorks();
             var status = new ExtractionRunStatus
             {
-                Part = partPath,
+                InputPath = partPath,
                 OutputDir = outputDir,
                 StartedAt = DateTimeOffset.Now,
                 Stages = []
@@ -400,7 +400,7 @@ partial class Program
                             if (sketches <= 0) continue;
                             assemblyExtraSurfaceBodies.Add(new SurfaceBodyEvidence
                             {
-                                InstanceName = SanitizeComponentName(Path.GetFileNameWithoutExtension(openedPath)),
+                                InstanceName = Slug(Path.GetFileNameWithoutExtension(openedPath)),
                                 RepresentativeDocumentPath = openedPath,
                                 OccurrenceFullName = occurrenceFullName,
                                 ConfigurationName = null,
@@ -487,8 +487,8 @@ partial class Program
                 // section body is cached as preview-only and should NOT enter the
                 // uncut → later strong-evidence flow.  We skip section body entirely.
                 var occlusion = analyzeOcclusion(single);
-                var blocked = string.Equals(occlusion.Status, "Blocked", StringComparison.OrdinalIgnoreCase);
-                if (!occlusion.SectionRequired || blocked)
+                var blocked = string.Equals(occlusion.Decision, "Blocked", StringComparison.OrdinalIgnoreCase);
+                if (!occlusion.IsInternal || blocked)
                 {
                     fallbackAttempts.Add(BuildSkippedSectionAttempt(doc, cutOpenedPath, single, fallbackAttempts.Count, "Full assembly analysis determined no section cut required; saved assembly BodyBBox for the uncut model."));
                     SaveEvidence(
@@ -613,11 +613,11 @@ partial class Program
     {
         for (var current = feature;
              current != null;
-             current = TryCom(() => current.GetNextFeature() as SolidWorks.Interop.sldworks.Feature, null))
+             current = Safe(() => current.GetNextFeature() as SolidWorks.Interop.sldworks.Feature, null))
         {
-            var key = FeatureVisitKey(
+            var key = ObjectKey(
                 current,
-                TryCom(() => current.Name, "") + "|" + TryCom(() => current.GetTypeName2(), ""));
+                Safe(() => current.Name, "") + "|" + Safe(() => current.GetTypeName2(), ""));
             if (!visited.Add(key))
             {
                 continue;
@@ -625,9 +625,9 @@ partial class Program
 
             yield return current;
 
-            for (var sub = TryCom(() => current.GetFirstSubFeature() as SolidWorks.Interop.sldworks.Feature, null);
+            for (var sub = Safe(() => current.GetFirstSubFeature() as SolidWorks.Interop.sldworks.Feature, null);
                  sub != null;
-                 sub = TryCom(() => sub.GetNextSubFeature() as SolidWorks.Interop.sldworks.Feature, null))
+                 sub = Safe(() => sub.GetNextSubFeature() as SolidWorks.Interop.sldworks.Feature, null))
             {
                 foreach (var nested in EnumerateFeatureTree(sub, visited))
                 {

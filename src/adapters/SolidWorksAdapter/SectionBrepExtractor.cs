@@ -282,75 +282,75 @@ internal partial class Program
         foreach (var comp in componentList)
         {
             index += 1;
-            var name = SafeGet(() => comp.Name2, "");
-            var path = SafeGet(() => comp.GetPathName(), "");
-            if (ShouldSkipPurchasedChildComponent(name, indexedLeaves))
+            var name = Safe(() => comp.Name2, "");
+            var path = Safe(() => comp.GetPathName(), "");
+            if (IsPurchasedVisibilityChild(name, indexedLeaves))
             {
-                log("enumerate_component_skipped_purchased_child", $"{index}/{enumeratedCount} {FormatComponentIdentity(name, path)} parent={ResolvePurchasedFeatureRoot(name, indexedLeaves)}");
+                log("enumerate_component_skipped_purchased_child", $"{index}/{enumeratedCount} {BuildDisplayName(name, path)} parent={PurchasedComponentVisibilityRoot(name, indexedLeaves)}");
                 continue;
             }
             var category = IsUserPurchasedComponent(name, path, purchasedComponentHints) ? "user_purchased_component" : ClassifyComponent(name, path);
-            var reviewScope = ShouldUseAssemblyContextOnly(category, name, path) ? "assembly_context_only" : "part_design_required";
-            var detailFaceBudget = ShouldReadFaceDetail(category, name, path);
+            var reviewScope = ShouldReviewAssemblyComponent(category, name, path) ? "assembly_context_only" : "part_design_required";
+            var detailFaceBudget = ShouldReviewAssemblyComponent(category, name, path);
             var isExternalInterfaceComponent = IsUserPurchasedComponent(name, path, externalInterfaceRoots);
-            log("enumerate_component", $"{index}/{enumeratedCount} {FormatComponentIdentity(name, path)} category={category} review_scope={reviewScope}");
+            log("enumerate_component", $"{index}/{enumeratedCount} {BuildDisplayName(name, path)} category={category} review_scope={reviewScope}");
             var evidence = new ComponentEvidence
             {
                 Name = name,
                 Path = path,
                 Category = category,
-                Transform = SafeGet(() => comp.Transform2, (MathTransform?)null),
+                Transform = Safe(() => comp.Transform2, (MathTransform?)null),
             };
             if (detailFaceBudget)
             {
-                var ownerRoot = ResolvePurchasedFeatureRoot(name, indexedLeaves);
-                var leaves = FindIndexedLeavesForOwner(componentList, ownerRoot);
+                var ownerRoot = PurchasedComponentVisibilityRoot(name, indexedLeaves);
+                var leaves = ComponentsInVisibilityGroup(componentList, ownerRoot);
                 if (leaves.Count == 0) leaves = new List<Component2> { comp };
-                foreach (var body in leaves.SelectMany(TryGetBodies))
+                foreach (var body in leaves.SelectMany(GetComponentBodies))
                     evidence.Bodies.Add(body);
-                var indexedFaces = CollectIndexedLeafFaces(leaves);
-                evidence.BoundingBox = MergeBoundingBoxes(leaves) ?? GetComponentBox(comp);
+                var indexedFaces = GetBodyFaces(leaves);
+                evidence.BoundingBox = UnionComponentBoundingBoxes(leaves) ?? ComponentBoxMmFromSolidWorks(comp);
                 if (isExternalInterfaceComponent)
                 {
                     foreach (var indexed in indexedFaces)
                     {
                         var indexedOwner = indexed.OwnerComponent ?? comp;
-                        var faceEvidence = BuildFaceEvidence(indexed.Face, indexed.FaceIndex, indexedOwner, GetTransformArray(indexedOwner, transformCache));
+                        var faceEvidence = ExtractFaceEvidence(indexed.Face, indexed.FaceIndex, indexedOwner, ComponentTransform(indexedOwner, transformCache));
                         if (faceEvidence is not null) evidence.Faces.Add(faceEvidence);
                     }
-                    log("enumerate_component_external_interface_black_box", $"{index}/{enumeratedCount} {FormatComponentIdentity(name, path)} internal_pairs=excluded full_leaf_faces={evidence.Faces.Count} leaf_components={leaves.Count}");
+                    log("enumerate_component_external_interface_black_box", $"{index}/{enumeratedCount} {BuildDisplayName(name, path)} internal_pairs=excluded full_leaf_faces={evidence.Faces.Count} leaf_components={leaves.Count}");
                 }
                 else if (evidence.BoundingBox.HasValue)
                 {
-                    var prunedIndexedFaces = PruneExactInternalMatingPairs(doc, assy, comp, evidence.BoundingBox.Value, indexedFaces, leaves, ownerRoot, pairIndex, log);
+                    var prunedIndexedFaces = ClassifyFacesVisibleInAssemblyViews(doc, assy, comp, evidence.BoundingBox.Value, indexedFaces, leaves, ownerRoot, pairIndex, log);
                     foreach (var indexed in prunedIndexedFaces)
                     {
                         var indexedOwner = indexed.OwnerComponent ?? comp;
-                        var faceEvidence = BuildFaceEvidence(indexed.Face, indexed.FaceIndex, indexedOwner, GetTransformArray(indexedOwner, transformCache));
+                        var faceEvidence = ExtractFaceEvidence(indexed.Face, indexed.FaceIndex, indexedOwner, ComponentTransform(indexedOwner, transformCache));
                         if (faceEvidence is not null) evidence.Faces.Add(faceEvidence);
                     }
                 }
                 if (evidence.Faces.Count == 0)
                 {
-                    foreach (var indexed in SelectBoundaryIndexedFaces(indexedFaces, evidence.BoundingBox, mathUtility))
+                    foreach (var indexed in FilterProxyFaces(indexedFaces, evidence.BoundingBox, mathUtility))
                     {
                         var indexedOwner = indexed.OwnerComponent ?? comp;
-                        var faceEvidence = BuildFaceEvidence(indexed.Face, indexed.FaceIndex, indexedOwner, GetTransformArray(indexedOwner, transformCache));
+                        var faceEvidence = ExtractFaceEvidence(indexed.Face, indexed.FaceIndex, indexedOwner, ComponentTransform(indexedOwner, transformCache));
                         if (faceEvidence is not null) evidence.Faces.Add(faceEvidence);
                     }
                 }
                 evidence.Cylinders.AddRange(evidence.Faces.Where(f => f.Kind == "cylinder"));
-                log("enumerate_component_visible_faces_purchased", $"{index}/{enumeratedCount} {FormatComponentIdentity(name, path)} scope=overall_envelope_only bbox={(evidence.BoundingBox.HasValue ? "yes" : "no")} bodies={evidence.Bodies.Count} envelope_faces={evidence.Faces.Count} candidate_face_refs={indexedFaces.Count}");
+                log("enumerate_component_visible_faces_purchased", $"{index}/{enumeratedCount} {BuildDisplayName(name, path)} scope=overall_envelope_only bbox={(evidence.BoundingBox.HasValue ? "yes" : "no")} bodies={evidence.Bodies.Count} envelope_faces={evidence.Faces.Count} candidate_face_refs={indexedFaces.Count}");
                 result.Add(evidence);
                 continue;
             }
-            foreach (var body in TryGetBodies(comp)) evidence.Bodies.Add(body);
-            var matrix = GetTransformArray(comp, transformCache);
+            foreach (var body in GetComponentBodies(comp)) evidence.Bodies.Add(body);
+            var matrix = ComponentTransform(comp, transformCache);
             foreach (var body in evidence.Bodies)
-                evidence.Faces.AddRange(CollectFacesFromBody(body, comp, matrix));
+                evidence.Faces.AddRange(ExtractFacesFromBody(body, comp, matrix));
             evidence.Cylinders.AddRange(evidence.Faces.Where(f => f.Kind == "cylinder"));
-            evidence.BoundingBox = BodyEvidenceBoundingBox(evidence) ?? GetComponentBox(comp);
-            log("enumerate_component_completed", $"{index}/{enumeratedCount} {FormatComponentIdentity(name, path)} bodies={evidence.Bodies.Count} faces={evidence.Faces.Count}");
+            evidence.BoundingBox = ComponentBoxFromFaces(evidence) ?? ComponentBoxMmFromSolidWorks(comp);
+            log("enumerate_component_completed", $"{index}/{enumeratedCount} {BuildDisplayName(name, path)} bodies={evidence.Bodies.Count} faces={evidence.Faces.Count}");
             result.Add(evidence);
         }
 
@@ -361,8 +361,8 @@ internal partial class Program
     {
         var result = new List<ComponentEvidence>();
         if (doc is not PartDoc partDoc) return result;
-        var name = SafeGet(() => doc.GetTitle(), "");
-        var path = SafeGet(() => doc.GetPathName(), "");
+        var name = Safe(() => doc.GetTitle(), "");
+        var path = Safe(() => doc.GetPathName(), "");
         var category = IsUserPurchasedComponent(name, path, purchasedComponentHints) ? "user_purchased_component" : ClassifyComponent(name, path);
         var evidence = new ComponentEvidence
         {
@@ -374,10 +374,10 @@ internal partial class Program
         {
             if (bodyObj is not Body2 body) continue;
             evidence.Bodies.Add(body);
-            evidence.Faces.AddRange(CollectFacesFromBody(body, null, Array.Empty<double>()));
+            evidence.Faces.AddRange(ExtractFacesFromBody(body, null, Array.Empty<double>()));
         }
         evidence.Cylinders.AddRange(evidence.Faces.Where(f => f.Kind == "cylinder"));
-        evidence.BoundingBox = BodyEvidenceBoundingBox(evidence);
+        evidence.BoundingBox = ComponentBoxFromFaces(evidence);
         result.Add(evidence);
         return result;
     }
@@ -385,9 +385,9 @@ internal partial class Program
     internal static List<string> BuildIndexedLeaves(IReadOnlyList<Component2> components, IReadOnlyList<string> purchasedComponentHints)
     {
         return components
-            .Select(component => (Name: SafeGet(() => component.Name2, ""), Path: SafeGet(() => component.GetPathName(), "")))
+            .Select(component => (Name: Safe(() => component.Name2, ""), Path: Safe(() => component.GetPathName(), "")))
             .Select(item => new { item.Name, item.Path, Category = IsUserPurchasedComponent(item.Name, item.Path, purchasedComponentHints) ? "user_purchased_component" : ClassifyComponent(item.Name, item.Path) })
-            .Where(item => IsIndexedPurchasedRoot(item.Category, item.Name, item.Path))
+            .Where(item => IsPurchasedRelevantComponent(item.Category, item.Name, item.Path))
             .Select(item => item.Name)
             .Where(name => !string.IsNullOrWhiteSpace(name))
             .Distinct(StringComparer.OrdinalIgnoreCase)

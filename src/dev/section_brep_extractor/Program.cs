@@ -409,7 +409,7 @@ internal partial class Program
 
     internal static bool IsHouseOrCoverAssemblyComponent(AssemblyComponentSummary component) =>
         component.ReviewScope.Equals("assembly_context_only", StringComparison.OrdinalIgnoreCase)
-        || IsAssemblyContextComponent(component.Category, component.InstanceName, component.Path);
+        || ShouldReviewAssemblyComponent(component.Category, component.InstanceName, component.Path);
 
     internal static void AddMember(Dictionary<string, ComponentContextMember> members, AssemblyComponentSummary component, string role)
     {

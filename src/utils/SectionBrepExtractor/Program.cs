@@ -19,7 +19,7 @@ internal partial class Program
                 return new AssemblyFaceEvidence
                 {
                     ComponentName = component.Name,
-                    ComponentDisplayName = DisplayComponentName(component.Name, component.Path),
+                    ComponentDisplayName = BuildDisplayName(component.Name, component.Path),
                     ComponentPath = component.Path,
                     ComponentFileName = string.IsNullOrWhiteSpace(component.Path) ? "" : Path.GetFileName(component.Path),
                     ComponentCategory = component.Category,
@@ -65,11 +65,11 @@ internal partial class Program
         if (planeDistance > 0.15)
             return null;
 
-        (double overlapArea, _, _) = ComputeOverlapInPlane(af.Box, bf.Box, af.Normal);
+        (double overlapArea, _, _) = PlanarOverlapArea(af.Box, bf.Box, af.Normal);
         if (overlapArea < 1.0)
             return null;
 
-        TrimmedPatchVerification planarVerification = VerifyTrimmedFacePatchContact(af, bf);
+        TrimmedPatchVerification planarVerification = VerifyTrimmedPlanarPatches(af, bf);
         if (!planarVerification.Verified)
             return null;
 
@@ -78,17 +78,17 @@ internal partial class Program
 
         return new AssemblyFaceContactEvidence
         {
-            Id = $"contact_{SanitizeId(a.Name)}_face_{af.FaceIndex}__{SanitizeId(b.Name)}_face_{bf.FaceIndex}",
+            Id = $"contact_{Slug(a.Name)}_face_{af.FaceIndex}__{Slug(b.Name)}_face_{bf.FaceIndex}",
             ContactKind = "planar_face_contact_candidate",
             ComponentA = a.Name,
-            ComponentDisplayNameA = DisplayComponentName(a.Name, a.Path),
+            ComponentDisplayNameA = BuildDisplayName(a.Name, a.Path),
             ComponentPathA = a.Path,
             ComponentFileNameA = string.IsNullOrWhiteSpace(a.Path) ? "" : Path.GetFileName(a.Path),
             ComponentCategoryA = a.Category,
             FaceA = af.FaceIndex,
             FaceKindA = af.Kind,
             ComponentB = b.Name,
-            ComponentDisplayNameB = DisplayComponentName(b.Name, b.Path),
+            ComponentDisplayNameB = BuildDisplayName(b.Name, b.Path),
             ComponentPathB = b.Path,
             ComponentFileNameB = string.IsNullOrWhiteSpace(b.Path) ? "" : Path.GetFileName(b.Path),
             ComponentCategoryB = b.Category,
@@ -178,7 +178,7 @@ internal partial class Program
             return null;
         }
 
-        TrimmedPatchVerification verification = VerifyCylindricalPatchContact(af, bf);
+        TrimmedPatchVerification verification = VerifyTrimmedCylindricalPatches(af, bf);
         if (!verification.Verified)
         {
             rejectReason = verification.Method;
@@ -189,17 +189,17 @@ internal partial class Program
 
         return new AssemblyFaceContactEvidence
         {
-            Id = $"contact_{SanitizeId(a.Name)}_face_{af.FaceIndex}__{SanitizeId(b.Name)}_face_{bf.FaceIndex}",
+            Id = $"contact_{Slug(a.Name)}_face_{af.FaceIndex}__{Slug(b.Name)}_face_{bf.FaceIndex}",
             ContactKind = "cylindrical_coaxial_fit_candidate",
             ComponentA = a.Name,
-            ComponentDisplayNameA = DisplayComponentName(a.Name, a.Path),
+            ComponentDisplayNameA = BuildDisplayName(a.Name, a.Path),
             ComponentPathA = a.Path,
             ComponentFileNameA = string.IsNullOrWhiteSpace(a.Path) ? "" : Path.GetFileName(a.Path),
             ComponentCategoryA = a.Category,
             FaceA = af.FaceIndex,
             FaceKindA = af.Kind,
             ComponentB = b.Name,
-            ComponentDisplayNameB = DisplayComponentName(b.Name, b.Path),
+            ComponentDisplayNameB = BuildDisplayName(b.Name, b.Path),
             ComponentPathB = b.Path,
             ComponentFileNameB = string.IsNullOrWhiteSpace(b.Path) ? "" : Path.GetFileName(b.Path),
             ComponentCategoryB = b.Category,

@@ -15,12 +15,12 @@ internal partial class Program
         var holeLimit = Math.Max(12, maxRadius * 0.35);
         var holeLike = cylindricalFaces.Where(f => f.RadiusMm <= holeLimit).ToList();
         var groupIndex = 0;
-        foreach (var group in GroupCoaxialCylinders(holeLike, frame))
+        foreach (var group in BuildHoleFeatureGroups(holeLike, frame))
         {
             groupIndex++;
             var members = group.Members.OrderBy(f => f.FaceIndex).ToList();
             var representative = members.OrderByDescending(f => f.AreaMm2).First();
-            var adjacentPlanes = members.SelectMany(m => AdjacentPlanesForFace(m, planeFaces)).ToList();
+            var adjacentPlanes = members.SelectMany(m => FollowConcentricPlanarLocators(m, planeFaces)).ToList();
             var candidateEntryFaces = adjacentPlanes
                 .GroupBy(FaceRef, StringComparer.OrdinalIgnoreCase)
                 .Select(g => g.First())
@@ -74,13 +74,13 @@ internal partial class Program
         var cylindricalSurfaceGroupIndex = 0;
         foreach (var group in cylindricalFaces
             .Where(f => f.RadiusMm > holeLimit)
-            .GroupBy(f => $"{f.ComponentName}:{FormatVec(f.Axis)}:{Math.Round(f.RadiusMm, 1)}", StringComparer.OrdinalIgnoreCase)
+            .GroupBy(f => $"{f.ComponentName}:{AxisKey(f.Axis)}:{Math.Round(f.RadiusMm, 1)}", StringComparer.OrdinalIgnoreCase)
             .OrderByDescending(g => g.Sum(f => f.AreaMm2)))
         {
             cylindricalSurfaceGroupIndex++;
             var members = group.OrderBy(f => f.FaceIndex).ToList();
             var rep = members.OrderByDescending(f => f.AreaMm2).First();
-            var isMainAxis = IsAlignedLike(rep.Axis, frame.ShaftAxisMm, 0.85);
+            var isMainAxis = IsAxisParallel(rep.Axis, frame.ShaftAxisMm, 0.85);
             graph.Features.Add(new MechanicalFeature
             {
                 Id = $"cylindrical_surface_group_{cylindricalSurfaceGroupIndex}",

@@ -72,25 +72,25 @@ internal partial class Program
         foreach (AssemblyComponentSummary component in components)
         {
             List<string> faceRefs = faces
-                .Where(f => SameComponent(f.ComponentName, component.InstanceName, f.ComponentPath, component.Path))
+                .Where(f => IsSameComponentReference(f.ComponentName, component.InstanceName, f.ComponentPath, component.Path))
                 .OrderBy(f => f.FaceIndex)
-                .Select(FaceEvidenceId)
+                .Select(FaceRef)
                 .Distinct(StringComparer.OrdinalIgnoreCase)
                 .ToList();
             List<string> featureIds = featureGraph.Features
-                .Where(f => SameComponent(f.ComponentName, component.InstanceName, f.ComponentPath, component.Path))
+                .Where(f => IsSameComponentReference(f.ComponentName, component.InstanceName, f.ComponentPath, component.Path))
                 .Select(f => f.Id)
                 .Distinct(StringComparer.OrdinalIgnoreCase)
                 .ToList();
             List<string> contactIds = contacts
-                .Where(c => SameComponent(c.ComponentA, component.InstanceName, c.ComponentPathA, component.Path)
-                    || SameComponent(c.ComponentB, component.InstanceName, c.ComponentPathB, component.Path))
+                .Where(c => IsSameComponentReference(c.ComponentA, component.InstanceName, c.ComponentPathA, component.Path)
+                    || IsSameComponentReference(c.ComponentB, component.InstanceName, c.ComponentPathB, component.Path))
                 .Select(c => c.Id)
                 .Distinct(StringComparer.OrdinalIgnoreCase)
                 .ToList();
             List<string> mateIds = mates
-                .Where(m => SameComponent(m.ComponentA, component.InstanceName, m.ComponentPathA, component.Path)
-                    || SameComponent(m.ComponentB, component.InstanceName, m.ComponentPathB, component.Path))
+                .Where(m => IsSameComponentReference(m.ComponentA, component.InstanceName, m.ComponentPathA, component.Path)
+                    || IsSameComponentReference(m.ComponentB, component.InstanceName, m.ComponentPathB, component.Path))
                 .Select(m => m.Id)
                 .Distinct(StringComparer.OrdinalIgnoreCase)
                 .ToList();
@@ -181,12 +181,12 @@ internal partial class Program
 
     internal static string BuildPartImagePlanId(string componentId)
     {
-        return "part_image_" + SafeFileName(componentId);
+        return "part_image_" + Slug(componentId);
     }
 
     internal static string BuildAssemblyContextImagePlanId(string componentId)
     {
-        return "assembly_context_highlight_" + SafeFileName(componentId);
+        return "assembly_context_highlight_" + Slug(componentId);
     }
 
     internal static List<ComponentContextImagePlanItem> BuildNonStandardContextPlans(List<AssemblyComponentSummary> components, List<ComponentEvidencePackage> packages, List<AssemblyFaceContactEvidence> contacts, List<AssemblyMateRelation> mates)
@@ -194,16 +194,16 @@ internal partial class Program
         var plans = new List<ComponentContextImagePlanItem>();
         var byName = components.ToDictionary(c => c.InstanceName, StringComparer.OrdinalIgnoreCase);
         var contactGraph = BuildRelationGraph(components, contacts);
-        var mateGraph = BuildMateRelationGraph(components, mates);
-        var relationGraph = MergeRelationGraphs(contactGraph, mateGraph);
-        Box? assemblyBox = BuildAssemblyBBox(components);
+        var mateGraph = BuildGraph(components, mates);
+        var relationGraph = MergeGraphs(contactGraph, mateGraph);
+        Box? assemblyBox = GetCombinedBox(components);
         var occlusionCache = new Dictionary<string, InternalOcclusionAnalysis>(StringComparer.OrdinalIgnoreCase);
         var coveredInternalGroupMembers = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         InternalOcclusionAnalysis OcclusionFor(AssemblyComponentSummary component)
         {
             if (!occlusionCache.TryGetValue(component.InstanceName, out InternalOcclusionAnalysis? analysis))
             {
-                analysis = BuildInternalOcclusionAnalysis(components, assemblyBox, component);
+                analysis = AnalyzeInternalOcclusion(component, components);
                 occlusionCache[component.InstanceName] = analysis;
             }
 
@@ -232,7 +232,7 @@ internal partial class Program
             var boundaryMembers = new Dictionary<string, ComponentContextMember>(StringComparer.OrdinalIgnoreCase);
             var memberAnalyses = new Dictionary<string, InternalOcclusionAnalysis>(StringComparer.OrdinalIgnoreCase);
             var queue = new Queue<AssemblyComponentSummary>();
-            AddContextMember(internalMembers, seed, "internal_group_seed");
+            AddMember(internalMembers, seed, "internal_group_seed");
             memberAnalyses[seed.InstanceName] = seedOcclusion;
             queue.Enqueue(seed);
 
@@ -257,15 +257,15 @@ internal partial class Program
                     }
 
                     InternalOcclusionAnalysis neighborOcclusion = OcclusionFor(neighbor);
-                    if (neighborOcclusion.IsInternal && !IsAssemblyFunctionContext(neighbor))
+                    if (neighborOcclusion.IsInternal && !IsHouseOrCoverAssemblyComponent(neighbor))
                     {
-                        AddContextMember(internalMembers, neighbor, "contact_internal_member");
+                        AddMember(internalMembers, neighbor, "contact_internal_member");
                         memberAnalyses[neighbor.InstanceName] = neighborOcclusion;
                         queue.Enqueue(neighbor);
                         continue;
                     }
 
-                    AddContextMember(boundaryMembers, neighbor, "contact_boundary_component");
+                    AddMember(boundaryMembers, neighbor, "contact_boundary_component");
                 }
             }
 
@@ -280,7 +280,7 @@ internal partial class Program
                 coveredInternalGroupMembers.Add(member.InstanceName);
             }
 
-            string groupPlanId = $"internal_context_group_{plans.Count + 1}_{SafeFileName(seed.Id)}";
+            string groupPlanId = $"internal_context_group_{plans.Count + 1}_{Slug(seed.Id)}";
             List<ComponentContextMember> boundaryList = boundaryMembers.Values
                 .OrderBy(m => m.InstanceName, StringComparer.OrdinalIgnoreCase)
                 .ToList();
@@ -297,7 +297,7 @@ internal partial class Program
                 InternalOcclusionAnalysis targetOcclusion = OcclusionFor(target);
                 plans.Add(new ComponentContextImagePlanItem
                 {
-                    Id = $"{groupPlanId}_target_{SafeFileName(target.Id)}",
+                    Id = $"{groupPlanId}_target_{Slug(target.Id)}",
                     GroupId = groupPlanId,
                     TargetComponentId = target.Id,
                     TargetInstanceName = target.InstanceName,
@@ -363,7 +363,7 @@ internal partial class Program
                     continue;
                 }
 
-                AddContextMember(boundaryMembers, neighbor, "direct_contact_or_mate_boundary_component");
+                AddMember(boundaryMembers, neighbor, "direct_contact_or_mate_boundary_component");
             }
         }
     }
@@ -387,15 +387,15 @@ internal partial class Program
             return false;
         }
 
-        if (IsVirtualComponent(component) || !TryGetBBox(component, out Box box))
+        if (IsVirtualComponent(component) || !TryGetComponentBox(component, out Box box))
         {
             return false;
         }
 
         if (!purchasedInternalScope && assemblyBox is Box assembly)
         {
-            double assemblyVolume = BoxVolume(assembly);
-            double componentVolume = BoxVolume(box);
+            double assemblyVolume = GetBoxVolume(assembly);
+            double componentVolume = GetBoxVolume(box);
             if (assemblyVolume > 1e-6 && componentVolume / assemblyVolume > 0.35)
             {
                 return false;
@@ -438,8 +438,8 @@ internal partial class Program
 
         foreach (AssemblyFaceContactEvidence contact in contacts)
         {
-            AssemblyComponentSummary? a = ResolveContactComponent(components, byName, contact.ComponentA, contact.ComponentPathA);
-            AssemblyComponentSummary? b = ResolveContactComponent(components, byName, contact.ComponentB, contact.ComponentPathB);
+            AssemblyComponentSummary? a = ResolveComponent(components, byName, contact.ComponentA, contact.ComponentPathA);
+            AssemblyComponentSummary? b = ResolveComponent(components, byName, contact.ComponentB, contact.ComponentPathB);
             if (a is null || b is null || a.InstanceName.Equals(b.InstanceName, StringComparison.OrdinalIgnoreCase))
             {
                 continue;
