@@ -114,3 +114,5 @@ internal static class EdgeChainMatching
         return Path.Combine(Path.GetTempPath(), "section_extractor_debug.log");
     }
 }
+
+internal sealed record InteropSketchChain;

@@ -162,6 +162,7 @@ internal sealed class SectionBrepReport
     public List<AssemblyFaceContactEvidence> AssemblyFaceContacts { get; set; } = new();
     public List<AssemblyMateRelation> AssemblyMates { get; set; } = new();
     public List<SectionBodyEvidence> Components { get; set; } = new();
+    public List<SurfaceBodyEvidence> SurfaceBodies { get; set; } = new();
 }
 
 internal sealed class AutoSectionImagePlan

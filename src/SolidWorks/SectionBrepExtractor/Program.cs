@@ -11,6 +11,7 @@ partial class Program
 {
     static int Main(string[] args)
     {
+        SwxSectionScraper.ConsoleOutput.Initialize();
         var exitCode = RunMain(args);
         try { Console.Out.Flush(); } catch { }
         try { Console.Error.Flush(); } catch { }
