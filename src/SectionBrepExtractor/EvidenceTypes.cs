@@ -152,7 +152,7 @@ internal sealed class Canonical2DSketchSource
 {
     public string Kind { get; set; } = "";
     public string CoordinateSystem { get; set; } = "";
-    public string? Units { get; set; }
+    public string Units { get; set; } = "";
     public Dictionary<string, object?> Metadata { get; set; } = new();
 }
 
