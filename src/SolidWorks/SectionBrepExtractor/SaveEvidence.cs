@@ -152,7 +152,7 @@ partial class Program
         {
             if (Safe(() => feature.GetSpecificFeature2()) is not Mate2 mate) continue;
             var references = Enumerable.Range(0, Safe(() => mate.GetMateEntityCount(), 0))
-                .Select(i => Safe(() => mate.MateEntity(i).ReferenceComponent))
+                .Select(i => Safe(() => mate.MateEntity(i)?.ReferenceComponent))
                 .Select(c => (Name: Safe(() => c!.Name2, "") ?? "", Path: Safe(() => c!.GetPathName(), "") ?? ""))
                 .ToList();
             var (nameA, pathA) = references.Count > 0 ? references[0] : ("", "");
