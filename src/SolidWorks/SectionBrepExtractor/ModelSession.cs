@@ -46,15 +46,9 @@ partial class Program
     // Model box in mm: the visible components of an assembly, the bodies of a part.
     static Box GetModelBox(ModelDoc2 doc)
     {
-        var boxes = doc is AssemblyDoc assembly
-            ? VisibleComponents(assembly).Select(ComponentBoxMmFromSolidWorks).Where(box => box.HasValue).Select(box => box!.Value).ToList()
-            : GetSurfaceBodies(doc).OfType<Body2>()
-                .Select(body => ToDoubleArray(Safe(() => body.GetBodyBox())).Take(6).Select(v => v * 1000.0).ToArray())
-                .Where(raw => raw.Length == 6)
-                .Select(Box.FromArray)
-                .ToList();
-        if (boxes.Count == 0) return new Box(0, 0, 0, 0, 0, 0);
-        return new Box(boxes.Min(b => b.XMin), boxes.Min(b => b.YMin), boxes.Min(b => b.ZMin), boxes.Max(b => b.XMax), boxes.Max(b => b.YMax), boxes.Max(b => b.ZMax));
+        return doc is AssemblyDoc assembly
+            ? UnionComponentBoundingBoxes(VisibleComponents(assembly).ToList()) ?? new Box(0, 0, 0, 0, 0, 0)
+            : Union(ComponentEvidenceFor(doc));
     }
 
     static string FormatBox(Box box) => $"[{string.Join(", ", box.ToArrayRounded())}] mm";
