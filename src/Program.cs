@@ -101,13 +101,13 @@ internal partial class Program
     }
 
     internal static List<FaceEvidence> ExtractFacesFromBody(
-        Body2 body,
+        IEnumerable<Body2> bodies,
         Component2? component,
         double[] transformSnapshot)
     {
         var result = new List<FaceEvidence>();
         var exactFaces = GetBodyFaces(
-            new[] { body },
+            bodies,
             component);
         foreach (var indexedFace in exactFaces)
         {
@@ -152,7 +152,6 @@ internal partial class Program
         var faceIndex = 0;
         foreach (var body in bodies)
         {
-            faceIndex = 0;
             var rawFace = Safe<object>(() => body.GetFirstFace());
             while (rawFace != null)
             {

@@ -122,8 +122,8 @@ static void AddSameAxisFallbackGroups(List<AssemblyFaceEvidence> candidates, Lis
 static List<double[]> BuildPatternAxisCandidates(AssemblyFrameEvidence? frame)
 {
     var axes = new List<double[]>();
-    AddUniquePatternAxis(frame!.ShaftAxisMm, axes);
-    AddUniquePatternAxis(frame.VerticalAxisMm, axes);
+    AddUniquePatternAxis(frame?.ShaftAxisMm, axes);
+    AddUniquePatternAxis(frame?.VerticalAxisMm, axes);
     AddUniquePatternAxis(new[] { 1.0, 0.0, 0.0 }, axes);
     AddUniquePatternAxis(new[] { 0.0, 1.0, 0.0 }, axes);
     AddUniquePatternAxis(new[] { 0.0, 0.0, 1.0 }, axes);

@@ -45,9 +45,10 @@ internal static partial class ConsoleOutput
 
         public override void Flush()
         {
-            if (_partialLine.Count(c => c is '\n' or '\r') > 0)
+            if (_partialLine.Length > 0)
             {
-                FlushPartialLineIfNeeded();
+                WriteFilteredLine(_partialLine);
+                _partialLine = "";
             }
 
             _inner.Flush();

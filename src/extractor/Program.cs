@@ -445,12 +445,13 @@ internal partial class Program
 		{
 			return new List<string>();
 		}
+		bool firstReversed = ordered.Count > 1 && ordered[0].EndVertex != ordered[1].StartVertex && ordered[0].EndVertex != ordered[1].EndVertex;
 		List<string> vertexRefs = new List<string>
 		{
-			ordered[0].StartVertex,
-			ordered[0].EndVertex
+			firstReversed ? ordered[0].EndVertex : ordered[0].StartVertex,
+			firstReversed ? ordered[0].StartVertex : ordered[0].EndVertex
 		};
-		string current = ordered[0].EndVertex;
+		string current = vertexRefs[1];
 		for (int i = 1; i < ordered.Count; i++)
 		{
 			SketchDrawableEdge edge = ordered[i];

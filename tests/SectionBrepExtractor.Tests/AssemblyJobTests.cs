@@ -33,7 +33,10 @@ public class AssemblyJobTests
         Assert.Equal("shaft-1", mate.GetProperty("componentA").GetString());
         Assert.Equal("bearing-1", mate.GetProperty("componentB").GetString());
 
-        Assert.NotEmpty(report.GetProperty("assemblyFaces").EnumerateArray());
+        var faceRefs = report.GetProperty("assemblyFaces").EnumerateArray()
+            .Select(f => f.GetProperty("componentName").GetString() + ":" + f.GetProperty("faceIndex").GetInt32()).ToList();
+        Assert.NotEmpty(faceRefs);
+        Assert.Equal(faceRefs.Count, faceRefs.Distinct().Count());
         Assert.NotEmpty(report.GetProperty("featureGraph").GetProperty("features").EnumerateArray());
         Assert.NotEqual("", report.GetProperty("semanticFusionContract").GetProperty("schema").GetString());
         Assert.Equal(5, report.GetProperty("componentEvidencePackages").GetArrayLength());

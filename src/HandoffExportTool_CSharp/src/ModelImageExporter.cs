@@ -1030,6 +1030,7 @@ internal static class ModelImageExporter
     private static Dictionary<int, Face2> BuildComponentFaceRuntimeMap(Component2 component, Action<string, string> log, string scope)
     {
         var map = new Dictionary<int, Face2>();
+        var faceIndex = 0;
         foreach (var bodyObject in EnumerateComponentBodies(component))
         {
             if (bodyObject is not Body2 body)
@@ -1037,7 +1038,6 @@ internal static class ModelImageExporter
                 continue;
             }
 
-            var faceIndex = 0;
             var faceObject = Safe<object?>(() => ((IBody2)body).GetFirstFace(), null);
             while (faceObject is not null)
             {

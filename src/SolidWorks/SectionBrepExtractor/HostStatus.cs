@@ -110,8 +110,8 @@ partial class Program
 
     // Without text: the child exporter's own RUNNING status (it carries timeoutMs) is left
     // alone while it is still within that timeout since startedAt.
-    // With text: the status is the host's own unchanged placeholder; it is refreshed as long
-    // as its stage still says WAITING_EXPORT_COMPLETION.
+    // With text: the status is the host's own unchanged placeholder; true tells the caller to
+    // refresh it, as long as its stage still says WAITING_EXPORT_COMPLETION.
     internal static bool ShouldLeaveRunningStatusToChildExporter(JsonElement root, DateTimeOffset? startedAt, string? text)
     {
         if (!string.Equals(ReadString(root, "status"), "RUNNING", StringComparison.OrdinalIgnoreCase))

@@ -346,8 +346,7 @@ internal partial class Program
             }
             foreach (var body in GetComponentBodies(comp)) evidence.Bodies.Add(body);
             var matrix = ComponentTransform(comp, transformCache);
-            foreach (var body in evidence.Bodies)
-                evidence.Faces.AddRange(ExtractFacesFromBody(body, comp, matrix));
+            evidence.Faces.AddRange(ExtractFacesFromBody(evidence.Bodies, comp, matrix));
             evidence.Cylinders.AddRange(evidence.Faces.Where(f => f.Kind == "cylinder"));
             evidence.BoundingBox = ComponentBoxFromFaces(evidence) ?? ComponentBoxMmFromSolidWorks(comp);
             log("enumerate_component_completed", $"{index}/{enumeratedCount} {BuildDisplayName(name, path)} bodies={evidence.Bodies.Count} faces={evidence.Faces.Count}");
@@ -374,8 +373,8 @@ internal partial class Program
         {
             if (bodyObj is not Body2 body) continue;
             evidence.Bodies.Add(body);
-            evidence.Faces.AddRange(ExtractFacesFromBody(body, null, Array.Empty<double>()));
         }
+        evidence.Faces.AddRange(ExtractFacesFromBody(evidence.Bodies, null, Array.Empty<double>()));
         evidence.Cylinders.AddRange(evidence.Faces.Where(f => f.Kind == "cylinder"));
         evidence.BoundingBox = ComponentBoxFromFaces(evidence);
         result.Add(evidence);
