@@ -2,614 +2,649 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using SolidWorks.Interop.sldworks;
-using SolidWorks.Interop.swconst;
+using System.Text;
+using System.Text.Json;
+using System.Runtime.InteropServices;
+using System.Threading;
 
-internal partial class Program
+partial class Program
 {
-    internal static bool IsPurchasedRelevantComponent(
-        string category,
-        string name,
-        string path)
+    static int Main(string[] args)
     {
-        if (category.Equals(
-            "user_purchased_component",
-            StringComparison.OrdinalIgnoreCase))
-        {
-            return false;
-        }
-        if (!IsIndividuallyVisibleComponent(category, name, path)) return false;
-        var ext = Path.GetExtension(path);
-
-        if (ext.Equals(".SLDASM", StringComparison.OrdinalIgnoreCase))
-        {
-            return true;
-        }
-
-        var identity = name + " " + Path.GetFileNameWithoutExtension(path);
-        return ContainsAny(
-            identity,
-            "小臂关节装配2",
-            "灏忚噦鍏宠妭瑁呴厤2");
+        SwxSectionScraper.ConsoleOutput.Initialize();
+        var exitCode = RunMain(args);
+        try { Console.Out.Flush(); } catch { }
+        try { Console.Error.Flush(); } catch { }
+        // SolidWorks COM can leave background STA threads alive after a
+        // successful export. Hard‑exit so the batch worker never sits waiting
+        // for a zombie to finish.
+        Environment.Exit(exitCode & 0xFF);
+        return exitCode;
     }
 
-    internal static string PurchasedComponentVisibilityRoot(
-        string componentName,
-        IReadOnlyList<string> purchasedVisibilityRoots)
+    static int RunMain(string[] args)
     {
-        return purchasedVisibilityRoots.FirstOrDefault(
-            root => IsSameOrSubInstance(componentName, root))
-            ?? componentName;
-    }
-
-    internal static bool IsPurchasedVisibilityChild(
-        string componentName,
-        IReadOnlyList<string> purchasedVisibilityRoots)
-    {
-        return purchasedVisibilityRoots.Any(
-            root => !componentName.Equals(
-                root,
-                StringComparison.OrdinalIgnoreCase)
-                && IsSameOrSubInstance(componentName, root));
-    }
-
-    internal static List<Component2> ComponentsInVisibilityGroup(
-        IReadOnlyList<Component2> components,
-        string visibilityGroupName)
-    {
-        return components
-            .Where(component => IsSameOrSubInstance(
-                Safe(() => ((IComponent2)component).Name2, ""),
-                visibilityGroupName))
-            .ToList();
-    }
-
-    internal static Box? UnionComponentBoundingBoxes(
-        IReadOnlyList<Component2> components)
-    {
-        var boxes = components
-            .Select(ComponentBoxMmFromSolidWorks)
-            .Where(box => box.HasValue)
-            .Select(box => box!.Value)
-            .ToList();
-        if (boxes.Count == 0) return null;
-        return new Box(
-            boxes.Min(box => box.XMin),
-            boxes.Min(box => box.YMin),
-            boxes.Min(box => box.ZMin),
-            boxes.Max(box => box.XMax),
-            boxes.Max(box => box.YMax),
-            boxes.Max(box => box.ZMax));
-    }
-
-    internal static List<Body2> GetComponentBodies(Component2 component)
-    {
-        try
+        string partPath;
+        string outputDir;
+        if (args.Length >= 1)
         {
-            dynamic raw = component;
-            object bodies = raw.GetBodies3(
-                (int)swBodyType_e.swSolidBody,
-                out object bodyInfo);
-            return AsObjectArray(bodies)
-                .OfType<Body2>()
-                .ToList();
-        }
-        catch
-        {
-            return new List<Body2>();
-        }
-    }
-
-    internal static List<FaceEvidence> ExtractFacesFromBody(
-        IEnumerable<Body2> bodies,
-        Component2? component,
-        double[] transformSnapshot)
-    {
-        var result = new List<FaceEvidence>();
-        var exactFaces = GetBodyFaces(
-            bodies,
-            component);
-        foreach (var indexedFace in exactFaces)
-        {
-            var evidence = ExtractFaceEvidence(
-                indexedFace.Face,
-                indexedFace.FaceIndex,
-                component,
-                transformSnapshot);
-            if (evidence != null) result.Add(evidence);
-        }
-        return result;
-    }
-
-    internal static List<IndexedFace> GetBodyFaces(
-        IReadOnlyList<Component2> components)
-    {
-        var faces = new List<IndexedFace>();
-        var faceIndex = 0;
-        foreach (var component in components)
-        {
-            foreach (var body in GetComponentBodies(component))
-            {
-                var rawFace = Safe<object>(() => body.GetFirstFace());
-                while (rawFace != null)
-                {
-                    faceIndex++;
-                    var face = rawFace as Face2;
-                    if (face == null) break;
-                    faces.Add(new IndexedFace(faceIndex, face, component));
-                    rawFace = Safe<object>(() => face.GetNextFace());
-                }
-            }
-        }
-        return faces;
-    }
-
-    internal static List<IndexedFace> GetBodyFaces(
-        IEnumerable<Body2> bodies,
-        Component2 ownerComponent)
-    {
-        var faces = new List<IndexedFace>();
-        var faceIndex = 0;
-        foreach (var body in bodies)
-        {
-            var rawFace = Safe<object>(() => body.GetFirstFace());
-            while (rawFace != null)
-            {
-                faceIndex++;
-                var face = rawFace as Face2;
-                if (face == null) break;
-                faces.Add(new IndexedFace(faceIndex, face, ownerComponent));
-                rawFace = Safe<object>(() => face.GetNextFace());
-            }
-        }
-        return faces;
-    }
-
-    internal static FaceEvidence? ExtractFaceEvidence(
-        Face2 face,
-        int faceIndex,
-        Component2? component,
-        double[] transformSnapshot)
-    {
-        var surface = Safe(() => face.GetSurface() as Surface);
-        if (surface == null) return null;
-        var raw = ToDoubleArray(Safe(() => face.GetBox()))
-            .Take(6)
-            .Select(v => v * 1000)
-            .ToArray();
-        if (raw.Length < 6) return null;
-        var localCenter = new[]
-            {
-                (raw[0] + raw[3]) / 2.0,
-                (raw[1] + raw[4]) / 2.0,
-                (raw[2] + raw[5]) / 2.0
-            };
-        var assemblyCenter =
-            component == null
-                ? localCenter
-                : TransformPoint(transformSnapshot, localCenter);
-        var face1 = (IFace2)face;
-        var evidence = new FaceEvidence
-        {
-            FaceIndex = faceIndex,
-            Box = Box.FromArray(
-                component == null
-                    ? raw
-                    : TransformBox(transformSnapshot, raw)),
-            AreaMm2 = Safe(() => face1.GetArea() * 1.0e6),
-            CenterMm = assemblyCenter,
-            RuntimeFace = face,
-            AssemblyTransformSnapshot = transformSnapshot
-        };
-        if (Safe(() => surface.IsCylinder()))
-        {
-            var raw2 = ToDoubleArray(Prop(surface, "CylinderParams"));
-            if (raw2.Length >= 7)
-            {
-                evidence.Kind = "cylinder";
-                var axisPointMm = new[] { raw2[0] * 1000, raw2[1] * 1000, raw2[2] * 1000 };
-                var localAxis = new[] { raw2[3], raw2[4], raw2[5] };
-                evidence.AxisPointMm =
-                    component == null
-                        ? axisPointMm
-                        : TransformPoint(transformSnapshot, axisPointMm);
-                var transformedAxis =
-                    component == null
-                        ? localAxis
-                        : TransformVector(transformSnapshot, localAxis);
-                evidence.Axis = Vec.Normalize(transformedAxis);
-                evidence.RadiusMm = raw2[6] * 1000;
-            }
-        }
-        else if (Safe(() => surface.IsPlane()))
-        {
-            evidence.Kind = "plane";
-            var raw2 = ToDoubleArray(Prop(surface, "PlaneParams"));
-            if (raw2.Length >= 6)
-            {
-                double[] localNormal = { raw2[0], raw2[1], raw2[2] };
-                var transformedNormal =
-                    component == null
-                        ? localNormal
-                        : TransformVector(transformSnapshot, localNormal);
-                evidence.Normal = Vec.Normalize(transformedNormal);
-                evidence.RootPointMm =
-                    component == null
-                        ? new[] { raw2[3] * 1000, raw2[4] * 1000, raw2[5] * 1000 }
-                        : TransformPoint(
-                            transformSnapshot,
-                            new[] { raw2[3] * 1000, raw2[4] * 1000, raw2[5] * 1000 });
-            }
-        }
-        return evidence;
-    }
-
-    internal static FaceTessellation TessellateFace(
-        Face2 face,
-        double[] transformSnapshot,
-        int maxTriangles = 512,
-        int maxSamples = 320,
-        Box? expectedAssemblyBox = null)
-    {
-        var tess = ToDoubleArray(Safe(() => face.GetTessellation(null)));
-        if (tess.Length < 9) return new FaceTessellation(
-            new List<double[]>(),
-            new List<FaceTriangleMm>());
-        var triangles = new List<FaceTriangleMm>();
-        for (int i = 0; i + 8 < tess.Length; i += 9)
-        {
-            var rawA = TessellationPoint(tess, i);
-            var rawB = TessellationPoint(tess, i + 3);
-            var rawC = TessellationPoint(tess, i + 6);
-            if (TriangleArea(rawA, rawB, rawC) > 1.0e-8)
-            {
-                triangles.Add(new FaceTriangleMm(rawA, rawB, rawC));
-            }
-        }
-        var allTriangles = ChooseTessellationCoordinates(
-            triangles,
-            transformSnapshot,
-            expectedAssemblyBox);
-        var retained = maxTriangles > 0 && allTriangles.Count > maxTriangles
-            ? Enumerable.Range(0, maxTriangles)
-                .Select(i => allTriangles[i * allTriangles.Count / maxTriangles])
-                .ToList()
-            : allTriangles;
-        if (maxSamples <= 0) return new FaceTessellation(
-            new List<double[]>(), retained);
-        var samples = new List<double[]>();
-        var seen = new HashSet<string>(StringComparer.Ordinal);
-
-        void AddSample(double[] point)
-        {
-            var key = $"{point[0]:F4},{point[1]:F4},{point[2]:F4}";
-            if (seen.Add(key)) samples.Add(point);
-        }
-
-        foreach (var triangle in retained)
-        {
-            AddSample(triangle.A);
-            AddSample(triangle.B);
-            AddSample(triangle.C);
-            AddSample(Vec.Mul(
-                Vec.Add(Vec.Add(triangle.A, triangle.B), triangle.C),
-                1.0 / 3.0));
-        }
-        if (samples.Count <= maxSamples) return new FaceTessellation(
-            samples, retained);
-        var chosenSamples = Enumerable.Range(0, maxSamples)
-            .Select(i => samples[i * samples.Count / maxSamples])
-            .ToList();
-        return new FaceTessellation(chosenSamples, retained);
-    }
-
-    internal static double[] TessellationPoint(double[] raw, int index)
-    {
-        return new[] { raw[index] * 1000, raw[index + 1] * 1000, raw[index + 2] * 1000 };
-    }
-
-    internal static List<FaceTriangleMm> ChooseTessellationCoordinates(
-        List<FaceTriangleMm> rawTriangles,
-        double[] transformSnapshot,
-        Box? expectedAssemblyBox)
-    {
-        if (rawTriangles.Count == 0 || transformSnapshot.Length < 13)
-        {
-            return rawTriangles;
-        }
-        var transformedTriangles = rawTriangles
-            .Select(triangle => new FaceTriangleMm(
-                TransformPoint(transformSnapshot, triangle.A),
-                TransformPoint(transformSnapshot, triangle.B),
-                TransformPoint(transformSnapshot, triangle.C)))
-            .ToList();
-        if (!expectedAssemblyBox.HasValue) return transformedTriangles;
-        var rawScore = TessellationBoundingBoxScore(
-            rawTriangles,
-            expectedAssemblyBox.Value);
-        var transformedScore = TessellationBoundingBoxScore(
-            transformedTriangles,
-            expectedAssemblyBox.Value);
-        return rawScore <= transformedScore ? rawTriangles : transformedTriangles;
-    }
-
-    internal static double TessellationBoundingBoxScore(
-        IReadOnlyList<FaceTriangleMm> triangles,
-        Box expected)
-    {
-        if (triangles.Count == 0) return double.PositiveInfinity;
-        var candidate = BoundingBoxForTriangles(triangles);
-        var diagonal = Math.Sqrt(
-            Math.Pow(expected.XMax - expected.XMin, 2)
-                + Math.Pow(expected.YMax - expected.YMin, 2)
-                + Math.Pow(expected.ZMax - expected.ZMin, 2));
-        diagonal = Math.Max(1.0, diagonal);
-        var centerError =
-            Math.Abs(candidate.XMin - expected.XMin)
-                + Math.Abs(candidate.YMin - expected.YMin)
-                + Math.Abs(candidate.ZMin - expected.ZMin)
-                + Math.Abs(candidate.XMax - expected.XMax)
-                + Math.Abs(candidate.YMax - expected.YMax)
-                + Math.Abs(candidate.ZMax - expected.ZMax);
-        var outsideError =
-            Math.Max(0, Math.Max(expected.XMin - candidate.XMax, candidate.XMin - expected.XMax))
-                + Math.Max(0, Math.Max(expected.YMin - candidate.YMax, candidate.YMin - expected.YMax))
-                + Math.Max(0, Math.Max(expected.ZMin - candidate.ZMax, candidate.ZMin - expected.ZMax));
-        return centerError / diagonal + outsideError * 10.0 / diagonal;
-    }
-
-    internal static Box BoundingBoxForTriangles(
-        IReadOnlyList<FaceTriangleMm> triangles)
-    {
-        var points = triangles.SelectMany(triangle => new[]
-            {
-                triangle.A, triangle.B, triangle.C
-            }).ToList();
-        return new Box(
-            points.Min(point => point[0]),
-            points.Min(point => point[1]),
-            points.Min(point => point[2]),
-            points.Max(point => point[0]),
-            points.Max(point => point[1]),
-            points.Max(point => point[2]));
-    }
-
-    internal static double TriangleArea(double[] a, double[] b, double[] c)
-        => Vec.Norm(Vec.Cross(Vec.Sub(b, a), Vec.Sub(c, a))) * 0.5;
-
-    internal static void EnsureFaceTessellation(FaceEvidence face)
-    {
-        if (face.TessellationAttempted) return;
-        face.TessellationAttempted = true;
-        if (face.RuntimeFace == null) return;
-        try
-        {
-            var tessellation = TessellateFace(
-                face.RuntimeFace,
-                face.AssemblyTransformSnapshot,
-                expectedAssemblyBox: face.Box);
-            face.SamplePointsMm = tessellation.SamplePointsMm;
-            face.TrianglesMm = tessellation.TrianglesMm;
-        }
-        catch
-        {
-            face.SamplePointsMm = new List<double[]>();
-            face.TrianglesMm = new List<FaceTriangleMm>();
-        }
-    }
-
-    internal static AssemblyFrameEvidence InferAssemblyFrame(
-        List<ComponentEvidence> components,
-        double[] shaftAxis,
-        double[]? upAxis)
-    {
-        if (upAxis != null && upAxis.Length >= 3)
-        {
-            return new AssemblyFrameEvidence
-            {
-                ShaftAxisMm = Vec.Round(Vec.Normalize(shaftAxis)),
-                VerticalAxisMm = Vec.Round(Vec.Normalize(upAxis)),
-                Inference = "vertical axis configured by --up-axis"
-            };
-        }
-        double[] vertical = { 0, 1, 0 };
-        var upper = components.FirstOrDefault(c => ContainsAny(c.Name, "上箱体", "上"));
-        var lower = components.FirstOrDefault(c => ContainsAny(c.Name, "下箱体", "下"));
-        if (upper?.BoundingBox != null && lower?.BoundingBox != null)
-        {
-            var delta = Vec.Sub(BoundsCenterMm(upper.BoundingBox.Value), BoundsCenterMm(lower.BoundingBox.Value));
-            var axisIndex = LargestAbsoluteComponentIndex(delta);
-            vertical = CoordinateNormalVector(axisIndex, Math.Sign(delta[axisIndex]) == 0 ? 1 : Math.Sign(delta[axisIndex]));
+            partPath = args[0];
+            outputDir = args.Length >= 2
+                ? args[1]
+                : Path.Combine(
+                      AppContext.BaseDirectory,
+                       Path.GetFileName(partPath));
         }
         else
         {
-            var box = Union(components);
-            var candidates = new[]
-            {
-                new { Axis = new double[] { 1, 0, 0 }, Span = box.XMax - box.XMin },
-                new { Axis = new double[] { 0, 1, 0 }, Span = box.YMax - box.YMin },
-                new { Axis = new double[] { 0, 0, 1 }, Span = box.ZMax - box.ZMin }
-            };
-            vertical = candidates
-                .OrderBy(c => Math.Abs(Vec.Dot(c.Axis, shaftAxis)))
-                .ThenByDescending(c => c.Span)
-                .First()
-                .Axis;
+            Console.Error.WriteLine("Usage: SectionBrepExtractor.exe <part.SLDPRT> [output-folder]");
+            return 2;
         }
-        return new AssemblyFrameEvidence
-        {
-            ShaftAxisMm = Vec.Round(Vec.Normalize(shaftAxis)),
-            VerticalAxisMm = Vec.Round(Vec.Normalize(vertical)),
-            Inference = upper != null && lower != null
-                ? "vertical axis inferred from upper/lower housing component positions"
-                : "vertical axis inferred from global axis least aligned with main shaft axis"
-        };
-    }
+        outputDir = Path.GetFullPath(outputDir);
 
-    internal static List<AssemblyFaceContactEvidence> ExtractAssemblyFaceContacts(
-        List<ComponentEvidence> components,
-        AssemblyFrameEvidence frame,
-        Action<string, string> log)
-    {
-        var contacts = new List<AssemblyFaceContactEvidence>();
-        var candidates = new List<(ComponentEvidence A, ComponentEvidence B)>();
-        for (int i = 0; i < components.Count; i++)
+        // 独立提取需要始终把最新剖切 B-Rep 重新导出。
+        // 为了方便迭代也提供 --regenerate-section 别名。
+        var regenerateSection = args.Any(a =>
+            string.Equals(a, "--force-refresh", StringComparison.OrdinalIgnoreCase) ||
+            string.Equals(a, "--regenerate-section", StringComparison.OrdinalIgnoreCase));
+        var noFallback = args.Any(a =>
+            string.Equals(a, "--no-fallback", StringComparison.OrdinalIgnoreCase));
+        var exportRealViewImages = !args.Any(a =>
+            string.Equals(a, "--deterministic-only", StringComparison.OrdinalIgnoreCase) ||
+            string.Equals(a, "--skip-model-images", StringComparison.OrdinalIgnoreCase));
+        // 创建输出目录
+        Directory.CreateDirectory(outputDir);
+
+        // V36 明细视图图片输出开始时清理旧文件，避免目录中同时存在 V35 和 V36 录情图。
+        CleanupModelImageExports(outputDir);
+
+        // V34 sidecar JSON files (facts-v34.json, quality-v34.json, etc.)
+        // from prior runs are stale and must never remain next to V35 output.
+        CleanupV34Sidecars(outputDir);
+
+        // v31.2 默认使用“安全整机模式”。若 3D 模型没有变化，但上一次输出
+        // 只包含部分部件,旧缓存也应失效并重新导出整机。
+        // 否则会出现下一轮检测全部部件存在，却把上一次只有 2 个零件的缓存
+        // 当作本次结果复用的情况。
+        var v31Marker = Path.Combine(outputDir, "_fullAssemblySafeRefresh.v31.marker");
+        if (!File.Exists(v31Marker))
         {
-            var a = components[i];
-            for (int j = i + 1; j < components.Count; j++)
-            {
-                var b = components[j];
-                if (a.BoundingBox.HasValue && b.BoundingBox.HasValue
-                    && !HasOverlappingAabb(
-                        a.BoundingBox.Value,
-                        b.BoundingBox.Value,
-                        5.0))
-                {
-                    continue;
-                }
-                candidates.Add((a, b));
-            }
+            CleanupFullAssemblySectionCache(outputDir);
+            Directory.CreateDirectory(outputDir);
+            File.WriteAllText(v31Marker,
+                "V31.2 full assembly whole-model mode: stale section B-Rep/view/occlusion cache cleared once.\n");
         }
-        for (int pair = 0; pair < candidates.Count; pair++)
+
+        // v31.6/v32 closed-region extraction needs the sheet-body face loops
+        // rather than only the coarse edge cloud.  If an existing section
+        // B-Rep was generated by the older exporter, remove the stale cache
+        // once and force a fresh OPENPART/SaveAs section export.
+        var sectionV31 = Path.Combine(outputDir, "_sectionBrepV31.delete-this-sheetbody-v33");
+        if (!File.Exists(sectionV31))
         {
-            var (a, b) = candidates[pair];
-            var cylindrical = 0;
-            var cheapCandidates = 0;
-            var confirmed = 0;
-            var rejectCounts = new Dictionary<string, int>(
-                StringComparer.OrdinalIgnoreCase);
-            log("verify_trimmed_contact_pair",
-                $"pair={pair + 1}/{candidates.Count}; a={a.Name}; b={b.Name}; " +
-                $"faces={a.Faces.Count}x{b.Faces.Count}; confirmed={contacts.Count}");
+            CleanupSectionBrepCacheForV31(outputDir);
+            Directory.CreateDirectory(outputDir);
+            File.WriteAllText(
+                sectionV31,
+                "V35 stale section cache cleared after converting aggregate 0.0.0 section names into real full-assembly cut names.\n");
+        }
+
+        RepairFragileLocalLimitMarkers(outputDir);
+
+        // V32: 误杀/分片模型截图都不能永久占据本地可视化位。若 Daemon
+        // 本来让子进程跳过 PNG 后又从磁盘补令，会导致 Codex 报“vision-only gap”
+        // 死锁台。客户端和导出器每次初始化都会取消旧标记，并允许本次重新生成。
+        var imageMarkerV32 = Path.Combine(outputDir, "_modelImagesV32.retry-requested");
+        if (exportRealViewImages && !File.Exists(imageMarkerV32))
+        {
+            var generatedMarkers = Directory.EnumerateFiles(outputDir)
+                .Where(f => string.Equals(Path.GetExtension(f), ".png", StringComparison.OrdinalIgnoreCase))
+                .ToList();
+            foreach (var marker in generatedMarkers)
+            {
+                try { File.Delete(marker); } catch { }
+            }
             try
             {
-                foreach (var fa in a.Faces)
+                File.WriteAllText(
+                    imageMarkerV32,
+                    "v33.2.21 vertical/horizontal crop-aware model image export; stale PNG/image markers removed once.\n");
+            }
+            catch { }
+        }
+
+        // 只信当前算法版本产生的 3D 几何；旧版可见边缘截图不再作为解析依据。
+        Console.Error.WriteLine(
+            $"[V35 2D] sketch-backed canonical view boundaries (contract v{V35CurrentSchemaVersion})={V35CurrentSchemaVersion}; algorithmVersion={V35AlgorithmVersion}");
+
+        if (!File.Exists(partPath))
+        {
+            Console.Error.WriteLine(
+                $"Part does not exist: {partPath}");
+            return 2;
+        }
+
+        // Start host-level watchdog. If the management thread gets stuck inside
+        // SolidWorks, this thread will still mark EXTRACTION.RUNNING with a
+        // host-stage placeholder so that Daemon/WebUI can see a forward
+        // motion instead of indefinitely displaying 3D模型模式.
+        var shouldTimelinePreflight = args.Any(a =>
+            string.Equals(a, "--timeline-preflight", StringComparison.OrdinalIgnoreCase));
+        var stopHostWatchdog = new CancellationTokenSource();
+        var watchdogThread = new Thread(() =>
+        {
+            while (!stopHostWatchdog.Token.WaitHandle.WaitOne(TimeSpan.FromSeconds(10)))
+            {
+                try
                 {
-                    foreach (var fb in b.Faces)
+                    var runningPath = Path.Combine(outputDir, "_runningV31.json");
+                    var exportingPath = Path.Combine(outputDir, "_sectionExportStatusV31.json");
+                    var statusPath = Path.Combine(outputDir, "_boundaryStatus.json");
+                    var updated = false;
+                    if (shouldTimelinePreflight)
                     {
-                        var boxesNearEachOther = HasOverlappingAabb(
-                            fa.Box, fb.Box, 1.0);
-                        if (boxesNearEachOther)
+                        updated = TryBestEffortTimelineEffectiveNames(
+                            partPath,
+                            outputDir,
+                            ref runningPath,
+                            ref exportingPath,
+                            ref statusPath);
+                    }
+                    else
+                    {
+                        foreach (var candidate in new[] { exportingPath, runningPath, statusPath })
                         {
-                            var contact = DetectPlanarFaceContact(
-                                a, fa, b, fb, frame);
-                            if (contact != null)
+                            if (!File.Exists(candidate))
                             {
-                                contacts.Add(contact);
                                 continue;
                             }
+
+                            var text = File.ReadAllText(candidate);
+                            using var statusDocument = JsonDocument.Parse(text);
+                            var root = statusDocument.RootElement;
+                            if (string.Equals(ReadString(root, "status"), "QUALITY_BADGE", StringComparison.OrdinalIgnoreCase))
+                            {
+                                continue;
+                            }
+
+                            var exportStatus = ReadString(root, "status");
+                            var currentStage = ReadString(root, "currentStage");
+                            var startedAt = ReadNullableDateTimeOffset(root, "startedAt");
+                            // Native exportFileData can legitimately be silent while SaveAs3
+                            // writes a large viewer model. Do not let the host watchdog overtake
+                            // the child exporter and fabricate failed partial manifests.
+                            
+                            if (ShouldLeaveRunningStatusToChildExporter(root, startedAt, null))
+                            {
+                                updated = true;
+                                continue;
+                            }
+
+                            var exportStage =
+                                string.Equals(exportStatus, "BLOCKED", StringComparison.OrdinalIgnoreCase)
+                                    ? "EXPORTER.TIMEOUT_OR_BLOCKED"
+                                    : string.Equals(exportStatus, "SECTION_FILE_ALREADY_EXISTS", StringComparison.OrdinalIgnoreCase)
+                                        ? "SECTION_B_REP.EXPORT_FILE_EXISTS_RETRY"
+                                        : string.Equals(exportStatus, "FAILED", StringComparison.OrdinalIgnoreCase)
+                                            ? "SECTION_B_REP.FAILED"
+                                            : string.Equals(currentStage, "SECTION_BREP.EXPORT_READY", StringComparison.OrdinalIgnoreCase)
+                                                ? "SECTION_B_REP.EXPORT_READY"
+                                                : "SECTION_B_REP.WAITING_EXPORT_COMPLETION";
+
+                            var expected = new
+                            {
+                                status = "RUNNING",
+                                statusV31 = exportStatus,
+                                part = partPath,
+                                outputDir,
+                                assemblyBox = ReadMmBbox(root, "assemblyBbox"),
+                                componentCount = ReadInt(root, "componentCount"),
+                                occlusionCount = ReadInt(root, "occlusionCount"),
+                                evidencedOccludedComponentCount = ReadInt(root, "evidencedOccludedComponentCount"),
+                                outputDirUncut = Path.Combine(outputDir, "uncut"),
+                                sectionManifest = Path.Combine(outputDir, exportStatus switch {
+                                    "BLOCKED" => "_blockSectionBrep_exporterTimeout.json",
+                                    "SECTION_FILE_ALREADY_EXISTS" => "_boundaryStatus.json",
+                                    "V31_TIMELINE_FILTERED_ALREADY_CUT" => "_boundaryStatus.json",
+                                    _ => "_boundaryStatus.json"
+                                }),
+                                sectionSchemaVersionV31 = 30,
+                                generationMode = "v31.2-full-assembly-precise-solidworks-sketch-section-boundary-export",
+                                startedAt = root.TryGetProperty("startedAt", out var startedProperty) ? startedProperty.GetString() : null,
+                                updatedAt = root.TryGetProperty("updatedAt", out var updatedProperty) ? updatedProperty.GetString() : null,
+                                sectionCutName = root.TryGetProperty("sectionCutName", out var cutProperty) ? cutProperty.GetString() : null,
+                                rawName = root.TryGetProperty("rawName", out var rawProperty) ? rawProperty.GetString() : null,
+                                effectiveName = root.TryGetProperty("effectiveName", out var effectiveProperty) ? effectiveProperty.GetString() : null,
+                                childOutputSchemaVersion = ReadInt(root, "childOutputSchemaVersion"),
+                                traceOnly = root.TryGetProperty("traceOnly", out var traceOnlyProperty) && traceOnlyProperty.GetBoolean(),
+                                timeout = root.TryGetProperty("timeoutMs", out var timeoutProperty) ? timeoutProperty.GetInt32() : 0,
+                                stage = exportStage
+                            };
+
+                            var json = JsonSerializer.Serialize(expected, EvidenceJsonOptions());
+                            if (json != text)
+                            {
+                                PublishJsonAtomically(runningPath, json, new UTF8Encoding(false));
+                                if (string.Equals(candidate, exportingPath, StringComparison.OrdinalIgnoreCase))
+                                {
+                                    WriteUtf8JsonAtomically(exportingPath, json);
+                                }
+
+                                updated = true;
+                            }
+                            else if (ShouldLeaveRunningStatusToChildExporter(root, startedAt, text))
+                            {
+                                // Idempotent RUNNING status refresher (v25.0)
+                                // The child exporter writes _runningV31.json once per cycle, but depending
+                                // on SolidWorks progress dialogs it can effectively go silent for well
+                                // over 300s.  When the host writes its own RUNNING status with the same content, it
+                                // must not look like the artifacts never moved forward.
+                                //
+                                //  Idempotently re-write _runningV31.json and _sectionExportStatusV31.json with
+                                // a fresh 'updatedAt' timestamp as long as the current stage still says
+                                // WAITING_EXPORT_COMPLETION. This stops the daemon/UI freshness detector
+                                // from mis-reporting the pipeline as "silently stale" during long but
+                                // healthy SaveAs3/GetModelViews operations.
+                                var freshRun = JsonSerializer.Serialize(expected, EvidenceJsonOptions());
+                                PublishJsonAtomically(runningPath, freshRun, new UTF8Encoding(false));
+                                if (string.Equals(candidate, exportingPath, StringComparison.OrdinalIgnoreCase))
+                                {
+                                    WriteUtf8JsonAtomically(exportingPath, freshRun);
+                                }
+                                updated = true;
+                            }
+
+                            break;
                         }
+                    }
 
-                        var bothCylindrical =
-                            fa.Kind == "cylinder" && fb.Kind == "cylinder";
-                        if (bothCylindrical) cylindrical++;
+                    if (TryUpgradeStalledSectionExportToFreshBlocked(
+                        runningPath,
+                        exportingPath,
+                        statusPath,
+                        outputDir,
+                        partPath))
+                    {
+                        updated = true;
+                    }
 
-                        var cheapCylindricalCandidate =
-                            HasOverlappingCylindrical(fa, fb);
-                        if (cheapCylindricalCandidate) cheapCandidates++;
-                        if (bothCylindrical
-                            && (boxesNearEachOther || cheapCylindricalCandidate))
+                    if (TrySalvageStalledChildExport(
+                        runningPath,
+                        exportingPath,
+                        statusPath,
+                        outputDir))
+                    {
+                        updated = true;
+                    }
+                }
+                catch
+                {
+                    // Watchdog must never be fatal.
+                }
+            }
+        })
+        {
+            IsBackground = true,
+            Name = "SectionBrepExtractor-host-watchdog"
+        };
+        watchdogThread.Start();
+
+        SolidWorks.Interop.sldworks.SldWorks sw = null;
+        SolidWorks.Interop.sldworks.ModelDoc2 doc = null;
+        try
+        {
+            sw = GetSolidWorks();
+            var status = new ExtractionRunStatus
+            {
+                InputPath = partPath,
+                OutputDir = outputDir,
+                StartedAt = DateTimeOffset.Now,
+                Stages = []
+            };
+            var statusPath = Path.Combine(outputDir, "_boundaryStatus.json");
+            var options = EvidenceJsonOptions();
+            stopHostWatchdog.Cancel();
+            void Stage(string stage, string message = "")
+            {
+                status.CurrentStage = stage;
+                status.UpdatedAt = DateTimeOffset.Now;
+                status.Stages.Add(new ExtractionStageLog
+                {
+                    Stage = stage,
+                    Message = message,
+                    Timestamp = status.UpdatedAt
+                });
+                WriteStatus();
+            }
+            void WriteStatus()
+            {
+                QuietWriteAllText(statusPath, JsonSerializer.Serialize(status, options), new UTF8Encoding(false), 12);
+            }
+            Stage("EXTRACTION.PREFLIGHT_STARTED", "已启动，尚未完成首层 3D 模型读取。");
+
+            Stage("MODEL.OPENING", "尝试打开完整装配体。若此处长时间停止，说明SolidWorks在等待模型或被另一窗口占用。");
+            var opened = OpenModel(sw, partPath, out doc);
+            var openedPath = GetDocumentFullName(doc);
+            if (string.IsNullOrWhiteSpace(openedPath)) openedPath = partPath;
+            var boundaryFingerprint = CreateV31FingerprintForOpenedDocument(sw, doc, openedPath);
+            EnsureV31Versions(doc, boundaryFingerprint);
+            SafeCloseSectionFilenameDialog(sw);
+            Stage(opened ? "MODEL.OPENED" : "MODEL.ALREADY_OPEN");
+
+            Stage("GEOMETRY.BODY_BBOX.READING", "正在读取整机 BodyBBox。");
+            var assemblyBox = GetModelBox(doc);
+            Console.Error.WriteLine(
+                $"[V36 SW] stage=MODEL.BBOX_READY; assemblyBox={FormatBox(assemblyBox)}");
+            Stage("GEOMETRY.BODY_BBOX.READY", $"整机BodyBBox已读取: {FormatBox(assemblyBox)}");
+
+            List<AssemblyComponentSummary> rawComponents = null;
+            if (doc is SolidWorks.Interop.sldworks.AssemblyDoc)
+            {
+                Console.Error.WriteLine(
+                    "[V36 SW] stage=ASSEMBLY.COMPONENT_ENUM_START; mode=full-assembly-real-model-components");
+                Stage("ASSEMBLY.COMPONENT_ENUM.READING", "正在枚举完整装配体的真实零件。");
+                rawComponents = EnumerateRealAssemblyComponents(doc, assemblyBox);
+                Console.Error.WriteLine(
+                    $"[V36 SW] stage=ASSEMBLY.COMPONENT_ENUM_DONE; viewableSuppressedExcludedCount={rawComponents.Count}");
+                Stage(
+                    "ASSEMBLY.COMPONENT_ENUM.READY",
+                    $"已枚举 {rawComponents.Count} 个可见且未压缩的真实零件。");
+            }
+            var components = rawComponents == null
+                ? new List<AssemblyComponentSummary>()
+                : rawComponents
+                    .Where(c => IsLocatedInAssembly(c, assemblyBox))
+                    .ToList();
+
+            if (doc is SolidWorks.Interop.sldworks.AssemblyDoc && (components == null || components.Count == 0))
+            {
+                SaveEvidence(false, doc, outputDir, partPath, new List<AssemblyComponentSummary>(), [], null, uncut: false);
+                Console.WriteLine("No real assembly components were found.");
+                return 5;
+            }
+            Console.Error.WriteLine(
+                $"[V36 SW] stage=ASSEMBLY.COMPONENT_FILTER_DONE; locatedComponentCount={components.Count}");
+
+            var occlusionCache = new Dictionary<string, InternalOcclusionAnalysis>();
+            Func<AssemblyComponentSummary, InternalOcclusionAnalysis> analyzeOcclusion = component =>
+            {
+                if (!occlusionCache.TryGetValue(component.InstanceName, out var analysis))
+                {
+                    analysis = AnalyzeInternalOcclusion(component, components);
+                    occlusionCache[component.InstanceName] = analysis;
+                }
+                return analysis;
+            };
+
+            // V22.3.15n3: Enumerate all surface bodies directly in the assembly
+            // document, including experimental .sldprt with real Sketch/Boss/Cut
+            // features. Evidence only; does not enter section B-Rep/occlusion.
+            var assemblyExtraSurfaceBodies = new List<SurfaceBodyEvidence>();
+            try
+            {
+                var extraBodies = GetSurfaceBodies(doc);
+                if (extraBodies != null)
+                {
+                    var extraIndex = 0;
+                    foreach (var eb in extraBodies)
+                    {
+                        try
                         {
-                            var contact =
-                                DetectCylindricalFaceContactWithReason(
-                                    a, fa, b, fb, frame,
-                                    out var rejectReason);
-                            if (contact != null)
+                            var body = eb as SolidWorks.Interop.sldworks.Body2;
+                            if (body == null) continue;
+                            var fCount = body.GetFaceCount();
+                            if (fCount <= 0) continue;
+                            var name = "";
+                            try { name = body.Name ?? ""; } catch { }
+                            var occurrenceFullName = doc.GetPathName();
+                            var sketches = CountSketchesInDoc(doc);
+                            if (sketches <= 0) continue;
+                            assemblyExtraSurfaceBodies.Add(new SurfaceBodyEvidence
                             {
-                                contacts.Add(contact);
-                                confirmed++;
-                                if (cheapCylindricalCandidate)
-                                {
-                                    log("verify_cylindrical_contact_candidate_confirmed",
-                                        $"a={a.Name}:face_{fa.FaceIndex}; " +
-                                        $"b={b.Name}:face_{fb.FaceIndex}; " +
-                                        $"radius={fa.RadiusMm:F4}/{fb.RadiusMm:F4}mm; " +
-                                        $"axis_distance={DistancePointToAxis(fa.AxisPointMm!, fa.Axis!, fb.AxisPointMm!):F4}mm; " +
-                                        $"axial_overlap={contact.AxialOverlapMm:F3}mm; " +
-                                        $"method={contact.VerificationMethod}");
-                                }
-                            }
-                            else if (!string.IsNullOrWhiteSpace(rejectReason))
-                            {
-                                rejectCounts[rejectReason] =
-                                    rejectCounts.GetValueOrDefault(rejectReason) + 1;
-                                if (cheapCylindricalCandidate)
-                                {
-                                    log("verify_cylindrical_contact_candidate_rejected",
-                                        $"a={a.Name}:face_{fa.FaceIndex}; " +
-                                        $"b={b.Name}:face_{fb.FaceIndex}; " +
-                                        $"radius={fa.RadiusMm:F4}/{fb.RadiusMm:F4}mm; " +
-                                        $"axis_distance={DistancePointToAxis(fa.AxisPointMm!, fa.Axis!, fb.AxisPointMm!):F4}mm; " +
-                                        $"reason={rejectReason}");
-                                }
-                            }
+                                InstanceName = Slug(Path.GetFileNameWithoutExtension(openedPath)),
+                                RepresentativeDocumentPath = openedPath,
+                                OccurrenceFullName = occurrenceFullName,
+                                ConfigurationName = null,
+                                BodyName = name,
+                                BodyIndex = extraIndex,
+                                BodyType = "assembly_surface_body_sketchbacked",
+                                IsReferenced = false,
+                                FeatureName = $"AssemblyExtraSurfaceBody_{extraIndex}",
+                                FeatureType = "ExpSrf",
+                                FeatureSuppressed = false,
+                                SketchesInDoc = sketches,
+                                FreeDimensionsInDoc = CountUserFreeDimensions(doc),
+                                FaceCount = fCount,
+                                Faces = [],
+                                Edges = [],
+                            });
+                            extraIndex++;
+                        }
+                        catch { }
+                    }
+                    Console.Error.WriteLine(
+                        $"[V22.3.15n3 SW] stage=ASSEMBLY.EXTRA_SURFACE_BODIES_DONE; count={assemblyExtraSurfaceBodies.Count}");
+                }
+            }
+            catch { }
+
+            // V22.3.15n3 hotfix: suppress ALL non-target .sldprt components in
+            // the assembly BEFORE the section cut. This prevents the section B-Rep,
+            // preview geometry, and occlusion analysis from auto-substituting
+            // experimental .sldprt surface bodies whose footprint overlaps.
+            // Evidence is preserved: surface bodies in those experimental parts
+            // are already enumerated by GetSurfaceBodies above with clear-identity.
+            var suppressedForCut = new List<string>();
+            try
+            {
+                if (doc is SolidWorks.Interop.sldworks.AssemblyDoc && assemblyExtraSurfaceBodies.Count > 0)
+                {
+                    var swAssy2 = (SolidWorks.Interop.sldworks.AssemblyDoc)doc;
+                    object[] comps = swAssy2.GetComponents(false) as object[];
+                    if (comps != null)
+                    {
+                        var suppressedPaths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                        foreach (SolidWorks.Interop.sldworks.Component2 c2 in comps)
+                        {
+                            if (c2 == null || c2.IsSuppressed()) continue;
+                            var refPath = "";
+                            try { refPath = c2.GetPathName() ?? ""; } catch { continue; }
+                            if (string.IsNullOrWhiteSpace(refPath)) continue;
+                            if (!refPath.EndsWith(".SLDPRT", StringComparison.OrdinalIgnoreCase)) continue;
+                            if (!IsExperimentalLocalFeaturePartPath(refPath) && !refPath.Contains("V22.3.4", StringComparison.OrdinalIgnoreCase)) continue;
+                            // Suppress this experimental .sldprt component.
+                            try { c2.SetSuppression2((int)SolidWorks.Interop.swconst.swComponentSuppressionState_e.swComponentSuppressed); } catch { }
+                            suppressedPaths.Add(refPath);
+                            suppressedForCut.Add(Path.GetFileName(refPath));
+                        }
+                        if (suppressedForCut.Count > 0)
+                        {
+                            Console.Error.WriteLine(
+                                $"[V22.3.15n3 SW] stage=ASSEMBLY.SUPPRESS_EXPERIMENTAL_FOR_CUT; suppressed={string.Join(",", suppressedForCut)}; evidenceBodies={assemblyExtraSurfaceBodies.Count}");
+                            Stage("ASSEMBLY.SUPPRESS_EXPERIMENTAL_FOR_CUT.READY", $"Temporarily suppressed {suppressedForCut.Count} experimental .sldprt component(s) before section cut.");
                         }
                     }
                 }
             }
             catch (Exception ex)
             {
-                log("verify_trimmed_contact_pair_failed",
-                    $"a={a.Name}; b={b.Name}; {ex.Message}");
+                Console.Error.WriteLine($"[V22.3.15n3 SW] experimental suppress failed: {ex.Message}");
             }
-            if (cylindrical > 0 || cheapCandidates > 0 || confirmed > 0)
+
+            // Section cut evidence is optional. If the source document is
+            // unsaved or otherwise cannot host a watertight face split, keep
+            // the assembly view/parts/occlusion evidence for the next
+            // interface stage instead of presenting the model as no 3D data.
+            Stage("SECTION.BREP.PREPARING", "装配体模型已完成首层几何判断，正在枚举全部真实零件并准备剖切 B-Rep/occlusion。完整装配体会很慢，不应再卡在模型读取阶段。");
+
+            Console.Error.WriteLine(
+                $"[V36 SW] stage=SECTION.BREP.ENUMERATE_START; mode=full-assembly-real-components counts={components?.Count ?? 0}");
+            var cutOpenedPath = openedPath;
+            var fallbackAttempts = new List<string>();
+            if (components.Count == 1)
             {
-                log("verify_cylindrical_contact_pair_summary",
-                    $"pair={pair + 1}/{candidates.Count}; a={a.Name}; b={b.Name}; " +
-                    $"cylinder_pairs={cylindrical}; cheap_candidates={cheapCandidates}; " +
-                    $"confirmed={confirmed}; rejects=" +
-                    string.Join(",", rejectCounts.Select(item => $"{item.Key}:{item.Value}")) +
-                    $"; total_confirmed={contacts.Count}");
+                var single = components[0];
+                // V1.1 fail-fast: if occlusion analysis yields Partial/not-proven the
+                // section body is cached as preview-only and should NOT enter the
+                // uncut → later strong-evidence flow.  We skip section body entirely.
+                var occlusion = analyzeOcclusion(single);
+                var blocked = string.Equals(occlusion.Decision, "Blocked", StringComparison.OrdinalIgnoreCase);
+                if (!occlusion.IsInternal || blocked)
+                {
+                    fallbackAttempts.Add(BuildSkippedSectionAttempt(doc, cutOpenedPath, single, fallbackAttempts.Count, "Full assembly analysis determined no section cut required; saved assembly BodyBBox for the uncut model."));
+                    SaveEvidence(
+                        false,
+                        doc,
+                        outputDir,
+                        partPath,
+                        new List<AssemblyComponentSummary>(),
+                        [],
+                        BoundaryProbeAttemptLog.Serialize(fallbackAttempts),
+                        sectionComponent: single,
+                        componentContextComponents: components,
+                        uncut: false);
+                    Console.WriteLine($"Done. Output: {outputDir}; section skipped, uncut page saved.");
+                    return 0;
+                }
             }
+
+            Stage("SECTION.BREP.ENUMERATE_START", "开始读取真实零件与装配图信息。整机模式会处理全部装配部件，耗时较长但不应被误判为Trace。");
+            Stage("SECTION.BREP.DOCUMENT.READY", "装配体已打开；开始逐个读取Part.BodyBBox和实体状态。");
+            var componentSelectionMode = "full-assembly-real-model-components";
+            // v31.1：整机剖切是唯一入口；不再退回一个代表零件。
+            // 组件列表仍用于上下文遮挡，但OPENPART/SaveAs填入的应是完整 .SLDASM。
+            var boundaryCandidates = components;
+
+            Console.Error.WriteLine(
+                $"[V36 SW] stage=SECTION.BREP.ENUMERATE_DONE; componentSelectionMode={componentSelectionMode} selectedCount={boundaryCandidates?.Count ?? 0}");
+            Stage("SECTION.BREP.ENUMERATE_DONE", $"模式 {componentSelectionMode}; 用于读真实B-Rep边界的零件数 {boundaryCandidates?.Count ?? 0}。");
+
+            var mergedGroups = new List<FaceGroupEvidence>();
+            var mergedFaces = new List<FaceEvidence>();
+            var mergedEdges = new List<EdgeEvidence>();
+
+            // v31.6 gates on a stable full-assembly B-Rep marker, not the transient
+            // 2D preview image, so a later preview automation problem cannot force
+            // the complete assembly section B-Rep to be regenerated.
+            var reusableBoundaryCache = !regenerateSection &&
+                TryLoadBrepAssistedSectionGeometryV28(
+                    outputDir,
+                    cutOpenedPath,
+                    mergedGroups,
+                    mergedFaces,
+                    mergedEdges) &&
+                File.Exists(Path.Combine(outputDir, "sectionBrepV31.valid.marker"));
+            if (reusableBoundaryCache)
+            {
+                Console.Error.WriteLine(
+                    $"[V36 SW] stage=SECTION.BREP.CACHE_HIT; groups={mergedGroups.Count} triangles={mergedFaces.Count} edges={mergedEdges.Count}");
+                Stage(
+                    "SECTION.BREP.CACHE_HIT",
+                    $"复用已完成的完整装配体V31.7 B-Rep缓存: groups={mergedGroups.Count}, triangles={mergedFaces.Count}, edges={mergedEdges.Count}。");
+            }
+            else
+            {
+                if (HasV31CutManifest(outputDir))
+                {
+                    Console.Error.WriteLine("[V32 SW] stage=SECTION.BREP.REGENERATE; v31-section-marker-or-b-rep-cache-invalid");
+                    Stage(
+                        "SECTION.BREP.REGENERATE",
+                        "检测到v31.6B-Rep缓存状态无效，本轮重新执行完整装配体剖切并保存新的几何。");
+                }
+                foreach (var c in boundaryCandidates)
+                {
+                    var fs = new List<FaceGroupEvidence>();
+                    var ff = new List<FaceEvidence>();
+                    var ee = new List<EdgeEvidence>();
+                    var builtNow = BuildBoundaryFromCurrentDoc(out var cutName, fs, ff, ee, doc, cutOpenedPath, c, boundaryFingerprint);
+                    mergedGroups.AddRange(builtNow
+                        ? fs
+                        : CachedSectionEvidence.Groups);
+                    mergedFaces.AddRange(builtNow ? ff : CachedSectionEvidence.Faces);
+                    mergedEdges.AddRange(builtNow ? ee : CachedSectionEvidence.Edges);
+                }
+            }
+
+            SaveEvidence(
+                mergedGroups.Count > 0,
+                doc,
+                outputDir,
+                partPath,
+                components,
+                mergedGroups,
+                null,
+                sectionMergedFaces: mergedFaces,
+                sectionMergedEdges: mergedEdges,
+                csgMode: true,
+                // v31.4 final-face mode: the experimental section part keeps native
+                // ISection faces and separately preserves exact model body faces.
+                finalFaceMode: false,
+                sectionComponents: components,
+                sectionComponent: boundaryCandidates.FirstOrDefault(),
+                componentContextComponents: components,
+                // v32.3.8 Phase 1.3: assembly context extended to other bodies in *this* component.
+                // Lets ApplyAssemblyBlocker force blocker instance to OccludedOrBlocked.
+                assemblyExtraSurfaceBodies: assemblyExtraSurfaceBodies,
+                sectionCutNames: Array.Empty<string>());
+
+            Console.WriteLine($"Done. Output: {outputDir}");
+            return 0;
         }
-        log("verify_trimmed_contacts_completed",
-            $"component_pairs={candidates.Count}; confirmed_contacts={contacts.Count}");
-        return contacts.OrderBy(c => c.ComponentA, StringComparer.OrdinalIgnoreCase)
-            .ThenBy(c => c.ComponentB, StringComparer.OrdinalIgnoreCase)
-            .ThenByDescending(c => c.Confidence)
-            .Take(500)
-            .ToList();
+        catch (Exception ex)
+        {
+            Console.Error.WriteLine(ex);
+            Directory.CreateDirectory(outputDir);
+            File.WriteAllText(
+                Path.Combine(outputDir, "_boundaryError.txt"),
+                $"{ex.GetType().Name}: {ex.Message}{Environment.NewLine}{ex}");
+            Console.Error.WriteLine($"[V36 SW] stage=FATAL_EXCEPTION; error={ex.GetType().Name}: {ex.Message}");
+            return 3;
+        }
+        finally
+        {
+            stopHostWatchdog.Cancel();
+        }
     }
 
-    internal static Dictionary<string, FaceProcessAnnotation>
-        BuildFaceProcessMap(List<AssemblyFaceContactEvidence> contacts)
+    // Walks a feature and its following siblings, descending into sub-features,
+    // and yields each feature once per visit key.
+    static IEnumerable<SolidWorks.Interop.sldworks.Feature> EnumerateFeatureTree(
+        SolidWorks.Interop.sldworks.Feature feature,
+        HashSet<string> visited)
     {
-        var result = new Dictionary<string, FaceProcessAnnotation>(
-            StringComparer.OrdinalIgnoreCase);
-
-        void Update(
-            string component,
-            int faceIndex,
-            FaceProcessAnnotation annotation)
+        for (var current = feature;
+             current != null;
+             current = Safe(() => current.GetNextFeature() as SolidWorks.Interop.sldworks.Feature, null))
         {
-            var key = FaceProcessKey(component, faceIndex);
-            if (!result.TryGetValue(key, out var current)
-                || ConfidenceRank(annotation.ProcessConfidence)
-                > ConfidenceRank(current.ProcessConfidence))
+            var key = ObjectKey(
+                current,
+                Safe(() => current.Name, "") + "|" + Safe(() => current.GetTypeName2(), ""));
+            if (!visited.Add(key))
             {
-                result[key] = annotation;
+                continue;
+            }
+
+            yield return current;
+
+            for (var sub = Safe(() => current.GetFirstSubFeature() as SolidWorks.Interop.sldworks.Feature, null);
+                 sub != null;
+                 sub = Safe(() => sub.GetNextSubFeature() as SolidWorks.Interop.sldworks.Feature, null))
+            {
+                foreach (var nested in EnumerateFeatureTree(sub, visited))
+                {
+                    yield return nested;
+                }
             }
         }
+    }
 
-        foreach (var contact in contacts)
+    static IEnumerable<SolidWorks.Interop.sldworks.Feature> EnumerateFeatureTree(
+        SolidWorks.Interop.sldworks.Feature feature)
+    {
+        var visited = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        foreach (var item in EnumerateFeatureTree(feature, visited))
         {
-            Update(contact.ComponentA, contact.FaceA,
-                new FaceProcessAnnotation
-                {
-                    SurfaceProcessRole = contact.SurfaceProcessRoleA,
-                    ProcessConfidence = contact.ProcessConfidenceA,
-                    ProcessBasis = contact.ProcessBasisA,
-                    MachiningScope = contact.MachiningScopeA
-                });
-            Update(contact.ComponentB, contact.FaceB,
-                new FaceProcessAnnotation
-                {
-                    SurfaceProcessRole = contact.SurfaceProcessRoleB,
-                    ProcessConfidence = contact.ProcessConfidenceB,
-                    ProcessBasis = contact.ProcessBasisB,
-                    MachiningScope = contact.MachiningScopeB
-                });
+            yield return item;
         }
-        return result;
     }
 }
