@@ -27,7 +27,7 @@ internal partial class Program
     // `lower` is the lower-case "name file-stem" text.
     internal static bool IsExcludedReviewComponent(string lower)
     {
-        return qi(lower);
+        return IsCompositeMechanismName(lower);
     }
 
     internal static void AddAdjacency(

@@ -66,7 +66,7 @@ internal partial class Program
                     return false;
                 }
                 double[] absolute = face.OwnerComponent is null ? raw : ComponentTransformedBox(mathUtility, face.OwnerComponent, raw);
-                return absolute.Length >= 6 && IsInside(
+                return absolute.Length >= 6 && TouchesBoxBoundary(
                     Box.FromArray(absolute),
                     componentBox.Value,
                     0.25);
@@ -75,7 +75,7 @@ internal partial class Program
             .ToList();
     }
 
-    private static bool IsInside(Box faceBox, Box componentBox, double toleranceMm)
+    private static bool TouchesBoxBoundary(Box faceBox, Box componentBox, double toleranceMm)
     {
         return faceBox.XMin <= componentBox.XMin + toleranceMm ||
                faceBox.YMin <= componentBox.YMin + toleranceMm ||
@@ -514,7 +514,7 @@ internal partial class Program
         double axialMin = Math.Max(aDomain.AxialMinMm, bDomain.AxialMinMm);
         double axialMax = Math.Min(aDomain.AxialMaxMm, bDomain.AxialMaxMm);
         const double probeLengthMm = 2.0;
-        int intersectionTriangleCount = 0;
+        int testedSliceCount = 0;
         for (double start = axialMin; start < axialMax - 0.000000001; start += probeLengthMm)
         {
             double end = Math.Min(axialMax, start + probeLengthMm);
@@ -523,14 +523,14 @@ internal partial class Program
                 continue;
             }
             double probeCenterAxialMm = (start + end) * 0.5;
-            intersectionTriangleCount++;
+            testedSliceCount++;
             List<AngularInterval> aIntervals = TrimmedCylindricalAngularIntervalsAtAxial(aDomain, probeCenterAxialMm);
             if (aIntervals.Count == 0)
             {
                 continue;
             }
             List<AngularInterval> bIntervals = TrimmedCylindricalAngularIntervalsAtAxial(bDomain, probeCenterAxialMm);
-            if (bIntervals.Count == 0 || !AngularIntervalLists2D(aIntervals, bIntervals))
+            if (bIntervals.Count == 0 || !AngularIntervalListsOverlap(aIntervals, bIntervals))
             {
                 continue;
             }
@@ -558,7 +558,7 @@ internal partial class Program
         return new TrimmedPatchVerification(
             false,
             "trimmed_domain_rejected",
-            intersectionTriangleCount == 0
+            testedSliceCount == 0
                 ? "cylindrical_trimmed_face_no_testable_axial_slice"
                 : "cylindrical_trimmed_face_no_angular_intersection_in_2mm_slices",
             0.0,
