@@ -128,15 +128,14 @@ internal partial class Program
         };
     }
 
-    internal static AssemblyFaceContactEvidence? DetectCylindrialFaceContact(
+    internal static AssemblyFaceContactEvidence? DetectCylindricalFaceContact(
         ComponentEvidence a,
         FaceEvidence af,
         ComponentEvidence b,
         FaceEvidence bf,
         AssemblyFrameEvidence frame)
     {
-        string rejectReason;
-        return DetectCylindricalFaceContactWithReason(a, af, b, bf, frame, out rejectReason);
+        return DetectCylindricalFaceContactWithReason(a, af, b, bf, frame, out _);
     }
 
     internal static AssemblyFaceContactEvidence? DetectCylindricalFaceContactWithReason(

@@ -100,7 +100,7 @@ internal partial class Program
         }
     }
 
-    internal static List<FaceEvidence> ExtractFacesFromBody(
+    internal static List<FaceEvidence> ExtractFacesFromBodies(
         IEnumerable<Body2> bodies,
         Component2? component,
         double[] transformSnapshot)
@@ -188,7 +188,6 @@ internal partial class Program
             component == null
                 ? localCenter
                 : TransformPoint(transformSnapshot, localCenter);
-        var face1 = (IFace2)face;
         var evidence = new FaceEvidence
         {
             FaceIndex = faceIndex,
@@ -196,19 +195,19 @@ internal partial class Program
                 component == null
                     ? raw
                     : TransformBox(transformSnapshot, raw)),
-            AreaMm2 = Safe(() => face1.GetArea() * 1.0e6),
+            AreaMm2 = Safe(() => ((IFace2)face).GetArea() * 1.0e6),
             CenterMm = assemblyCenter,
             RuntimeFace = face,
             AssemblyTransformSnapshot = transformSnapshot
         };
         if (Safe(() => surface.IsCylinder()))
         {
-            var raw2 = ToDoubleArray(Prop(surface, "CylinderParams"));
-            if (raw2.Length >= 7)
+            var cylinderParams = ToDoubleArray(Prop(surface, "CylinderParams"));
+            if (cylinderParams.Length >= 7)
             {
                 evidence.Kind = "cylinder";
-                var axisPointMm = new[] { raw2[0] * 1000, raw2[1] * 1000, raw2[2] * 1000 };
-                var localAxis = new[] { raw2[3], raw2[4], raw2[5] };
+                var axisPointMm = new[] { cylinderParams[0] * 1000, cylinderParams[1] * 1000, cylinderParams[2] * 1000 };
+                var localAxis = new[] { cylinderParams[3], cylinderParams[4], cylinderParams[5] };
                 evidence.AxisPointMm =
                     component == null
                         ? axisPointMm
@@ -218,16 +217,16 @@ internal partial class Program
                         ? localAxis
                         : TransformVector(transformSnapshot, localAxis);
                 evidence.Axis = Vec.Normalize(transformedAxis);
-                evidence.RadiusMm = raw2[6] * 1000;
+                evidence.RadiusMm = cylinderParams[6] * 1000;
             }
         }
         else if (Safe(() => surface.IsPlane()))
         {
             evidence.Kind = "plane";
-            var raw2 = ToDoubleArray(Prop(surface, "PlaneParams"));
-            if (raw2.Length >= 6)
+            var planeParams = ToDoubleArray(Prop(surface, "PlaneParams"));
+            if (planeParams.Length >= 6)
             {
-                double[] localNormal = { raw2[0], raw2[1], raw2[2] };
+                double[] localNormal = { planeParams[0], planeParams[1], planeParams[2] };
                 var transformedNormal =
                     component == null
                         ? localNormal
@@ -235,10 +234,10 @@ internal partial class Program
                 evidence.Normal = Vec.Normalize(transformedNormal);
                 evidence.RootPointMm =
                     component == null
-                        ? new[] { raw2[3] * 1000, raw2[4] * 1000, raw2[5] * 1000 }
+                        ? new[] { planeParams[3] * 1000, planeParams[4] * 1000, planeParams[5] * 1000 }
                         : TransformPoint(
                             transformSnapshot,
-                            new[] { raw2[3] * 1000, raw2[4] * 1000, raw2[5] * 1000 });
+                            new[] { planeParams[3] * 1000, planeParams[4] * 1000, planeParams[5] * 1000 });
             }
         }
         return evidence;
@@ -344,7 +343,7 @@ internal partial class Program
                 + Math.Pow(expected.YMax - expected.YMin, 2)
                 + Math.Pow(expected.ZMax - expected.ZMin, 2));
         diagonal = Math.Max(1.0, diagonal);
-        var centerError =
+        var boundsError =
             Math.Abs(candidate.XMin - expected.XMin)
                 + Math.Abs(candidate.YMin - expected.YMin)
                 + Math.Abs(candidate.ZMin - expected.ZMin)
@@ -355,7 +354,7 @@ internal partial class Program
             Math.Max(0, Math.Max(expected.XMin - candidate.XMax, candidate.XMin - expected.XMax))
                 + Math.Max(0, Math.Max(expected.YMin - candidate.YMax, candidate.YMin - expected.YMax))
                 + Math.Max(0, Math.Max(expected.ZMin - candidate.ZMax, candidate.ZMin - expected.ZMax));
-        return centerError / diagonal + outsideError * 10.0 / diagonal;
+        return boundsError / diagonal + outsideError * 10.0 / diagonal;
     }
 
     internal static Box BoundingBoxForTriangles(
@@ -473,7 +472,7 @@ internal partial class Program
         for (int pair = 0; pair < candidates.Count; pair++)
         {
             var (a, b) = candidates[pair];
-            var cylindrical = 0;
+            var cylinderPairs = 0;
             var cheapCandidates = 0;
             var confirmed = 0;
             var rejectCounts = new Dictionary<string, int>(
@@ -502,7 +501,7 @@ internal partial class Program
 
                         var bothCylindrical =
                             fa.Kind == "cylinder" && fb.Kind == "cylinder";
-                        if (bothCylindrical) cylindrical++;
+                        if (bothCylindrical) cylinderPairs++;
 
                         var cheapCylindricalCandidate =
                             HasOverlappingCylindrical(fa, fb);
@@ -552,11 +551,11 @@ internal partial class Program
                 log("verify_trimmed_contact_pair_failed",
                     $"a={a.Name}; b={b.Name}; {ex.Message}");
             }
-            if (cylindrical > 0 || cheapCandidates > 0 || confirmed > 0)
+            if (cylinderPairs > 0 || cheapCandidates > 0 || confirmed > 0)
             {
                 log("verify_cylindrical_contact_pair_summary",
                     $"pair={pair + 1}/{candidates.Count}; a={a.Name}; b={b.Name}; " +
-                    $"cylinder_pairs={cylindrical}; cheap_candidates={cheapCandidates}; " +
+                    $"cylinder_pairs={cylinderPairs}; cheap_candidates={cheapCandidates}; " +
                     $"confirmed={confirmed}; rejects=" +
                     string.Join(",", rejectCounts.Select(item => $"{item.Key}:{item.Value}")) +
                     $"; total_confirmed={contacts.Count}");

@@ -246,9 +246,9 @@ internal partial class Program
 
     internal static string InferCurveKind(Dictionary<string, object?> geometry)
     {
-        if (geometry.TryGetValue("is_line", out var line) && line is bool b1 && b1) return "line";
-        if (geometry.TryGetValue("is_circle", out var circle) && circle is bool b2 && b2) return "arc_or_circle";
-        if (geometry.TryGetValue("is_ellipse", out var ellipse) && ellipse is bool b3 && b3) return "ellipse";
+        if (geometry.TryGetValue("is_line", out var line) && line is bool isLine && isLine) return "line";
+        if (geometry.TryGetValue("is_circle", out var circle) && circle is bool isCircle && isCircle) return "arc_or_circle";
+        if (geometry.TryGetValue("is_ellipse", out var ellipse) && ellipse is bool isEllipse && isEllipse) return "ellipse";
         return "curve";
     }
 
@@ -274,7 +274,7 @@ internal partial class Program
         var result = new List<ComponentEvidence>();
         var comps = ((IAssemblyDoc)assy).GetComponents(false) as object[] ?? Array.Empty<object>();
         var componentList = comps.OfType<Component2>().ToList();
-        var indexedLeaves = BuildIndexedLeaves(componentList, purchasedComponentHints);
+        var purchasedVisibilityRoots = BuildPurchasedVisibilityRoots(componentList, purchasedComponentHints);
         var pairIndex = new Dictionary<string, HashSet<nint>>(StringComparer.OrdinalIgnoreCase);
         var transformCache = new Dictionary<string, double[]>(StringComparer.OrdinalIgnoreCase);
         int enumeratedCount = componentList.Count;
@@ -284,14 +284,14 @@ internal partial class Program
             index += 1;
             var name = Safe(() => comp.Name2, "");
             var path = Safe(() => comp.GetPathName(), "");
-            if (IsPurchasedVisibilityChild(name, indexedLeaves))
+            if (IsPurchasedVisibilityChild(name, purchasedVisibilityRoots))
             {
-                log("enumerate_component_skipped_purchased_child", $"{index}/{enumeratedCount} {BuildDisplayName(name, path)} parent={PurchasedComponentVisibilityRoot(name, indexedLeaves)}");
+                log("enumerate_component_skipped_purchased_child", $"{index}/{enumeratedCount} {BuildDisplayName(name, path)} parent={PurchasedComponentVisibilityRoot(name, purchasedVisibilityRoots)}");
                 continue;
             }
             var category = IsUserPurchasedComponent(name, path, purchasedComponentHints) ? "user_purchased_component" : ClassifyComponent(name, path);
             var reviewScope = ShouldReviewAssemblyComponent(category, name, path) ? "assembly_context_only" : "part_design_required";
-            var detailFaceBudget = ShouldReviewAssemblyComponent(category, name, path);
+            var isAssemblyContextOnly = ShouldReviewAssemblyComponent(category, name, path);
             var isExternalInterfaceComponent = IsUserPurchasedComponent(name, path, externalInterfaceRoots);
             log("enumerate_component", $"{index}/{enumeratedCount} {BuildDisplayName(name, path)} category={category} review_scope={reviewScope}");
             var evidence = new ComponentEvidence
@@ -301,9 +301,9 @@ internal partial class Program
                 Category = category,
                 Transform = Safe(() => comp.Transform2, (MathTransform?)null),
             };
-            if (detailFaceBudget)
+            if (isAssemblyContextOnly)
             {
-                var ownerRoot = PurchasedComponentVisibilityRoot(name, indexedLeaves);
+                var ownerRoot = PurchasedComponentVisibilityRoot(name, purchasedVisibilityRoots);
                 var leaves = ComponentsInVisibilityGroup(componentList, ownerRoot);
                 if (leaves.Count == 0) leaves = new List<Component2> { comp };
                 foreach (var body in leaves.SelectMany(GetComponentBodies))
@@ -346,7 +346,7 @@ internal partial class Program
             }
             foreach (var body in GetComponentBodies(comp)) evidence.Bodies.Add(body);
             var matrix = ComponentTransform(comp, transformCache);
-            evidence.Faces.AddRange(ExtractFacesFromBody(evidence.Bodies, comp, matrix));
+            evidence.Faces.AddRange(ExtractFacesFromBodies(evidence.Bodies, comp, matrix));
             evidence.Cylinders.AddRange(evidence.Faces.Where(f => f.Kind == "cylinder"));
             evidence.BoundingBox = ComponentBoxFromFaces(evidence) ?? ComponentBoxMmFromSolidWorks(comp);
             log("enumerate_component_completed", $"{index}/{enumeratedCount} {BuildDisplayName(name, path)} bodies={evidence.Bodies.Count} faces={evidence.Faces.Count}");
@@ -374,14 +374,14 @@ internal partial class Program
             if (bodyObj is not Body2 body) continue;
             evidence.Bodies.Add(body);
         }
-        evidence.Faces.AddRange(ExtractFacesFromBody(evidence.Bodies, null, Array.Empty<double>()));
+        evidence.Faces.AddRange(ExtractFacesFromBodies(evidence.Bodies, null, Array.Empty<double>()));
         evidence.Cylinders.AddRange(evidence.Faces.Where(f => f.Kind == "cylinder"));
         evidence.BoundingBox = ComponentBoxFromFaces(evidence);
         result.Add(evidence);
         return result;
     }
 
-    internal static List<string> BuildIndexedLeaves(IReadOnlyList<Component2> components, IReadOnlyList<string> purchasedComponentHints)
+    internal static List<string> BuildPurchasedVisibilityRoots(IReadOnlyList<Component2> components, IReadOnlyList<string> purchasedComponentHints)
     {
         return components
             .Select(component => (Name: Safe(() => component.Name2, ""), Path: Safe(() => component.GetPathName(), "")))
