@@ -4,7 +4,7 @@ using System.Linq;
 
 internal partial class Program
 {
-    internal static SemanticFusionContract Build()
+    internal static SemanticFusionContract BuildSemanticFusionContract()
     {
         return new SemanticFusionContract
         {
@@ -238,7 +238,7 @@ internal partial class Program
         };
     }
 
-    internal static List<AssemblyFaceEvidence> FollowConcentricPlanarLocators(
+    internal static List<AssemblyFaceEvidence> FindEntryFaceCandidates(
         AssemblyFaceEvidence hole,
         List<AssemblyFaceEvidence> planes)
     {

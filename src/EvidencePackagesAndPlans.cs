@@ -193,8 +193,8 @@ internal partial class Program
     {
         var plans = new List<ComponentContextImagePlanItem>();
         var byName = components.ToDictionary(c => c.InstanceName, StringComparer.OrdinalIgnoreCase);
-        var contactGraph = BuildRelationGraph(components, contacts);
-        var mateGraph = BuildGraph(components, mates);
+        var contactGraph = BuildContactGraph(components, contacts);
+        var mateGraph = BuildMateGraph(components, mates);
         var relationGraph = MergeGraphs(contactGraph, mateGraph);
         Box? assemblyBox = GetCombinedBox(components);
         var occlusionCache = new Dictionary<string, InternalOcclusionAnalysis>(StringComparer.OrdinalIgnoreCase);
@@ -257,7 +257,7 @@ internal partial class Program
                     }
 
                     InternalOcclusionAnalysis neighborOcclusion = OcclusionFor(neighbor);
-                    if (neighborOcclusion.IsInternal && !IsHouseOrCoverAssemblyComponent(neighbor))
+                    if (neighborOcclusion.IsInternal && !IsAssemblyContextOnlyComponent(neighbor))
                     {
                         AddMember(internalMembers, neighbor, "contact_internal_member");
                         memberAnalyses[neighbor.InstanceName] = neighborOcclusion;
@@ -425,7 +425,7 @@ internal partial class Program
             && !component.InstanceName.Contains('/');
     }
 
-    internal static Dictionary<string, List<string>> BuildRelationGraph(
+    internal static Dictionary<string, List<string>> BuildContactGraph(
         List<AssemblyComponentSummary> components,
         List<AssemblyFaceContactEvidence> contacts)
     {

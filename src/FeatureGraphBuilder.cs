@@ -20,7 +20,7 @@ internal partial class Program
             groupIndex++;
             var members = group.Members.OrderBy(f => f.FaceIndex).ToList();
             var representative = members.OrderByDescending(f => f.AreaMm2).First();
-            var adjacentPlanes = members.SelectMany(m => FollowConcentricPlanarLocators(m, planeFaces)).ToList();
+            var adjacentPlanes = members.SelectMany(m => FindEntryFaceCandidates(m, planeFaces)).ToList();
             var candidateEntryFaces = adjacentPlanes
                 .GroupBy(FaceRef, StringComparer.OrdinalIgnoreCase)
                 .Select(g => g.First())

@@ -85,11 +85,11 @@ internal partial class Program
         {
             var members = group.OrderBy(f => f.FaceIndex).ToList();
             var axis = Vec.Normalize(members[0].Axis);
-            var center = LocalMean(members.Select(f => f.CenterMm));
+            var center = AveragePoints(members.Select(f => f.CenterMm));
             result.Add(new HoleFeatureGroup
             {
                 Members = members,
-                PatternType = AtLeastTwoOffAxisPattern(members, axis),
+                PatternType = ClassifyCoplanarHolePattern(members, axis),
                 GroupingBasis = "same diameter, parallel axes, shared axial parameter plane, and center-parameter distribution",
                 PatternNormal = Vec.Round(axis),
                 PatternPlaneTmm = members.Average(f => Vec.Dot(f.CenterMm, axis)),
@@ -113,7 +113,7 @@ internal partial class Program
                 PatternType = members.Count > 1 ? "same_axis_same_diameter_hole_group" : "single_hole_candidate",
                 GroupingBasis = "fallback same component, axis direction, and diameter",
                 PatternNormal = members.Count > 0 ? Vec.Round(Vec.Normalize(members[0].Axis)) : Array.Empty<double>(),
-                PatternCenterMm = LocalMean(members.Select(f => f.CenterMm)),
+                PatternCenterMm = AveragePoints(members.Select(f => f.CenterMm)),
                 SpacingMm = PatternSpacing(members)
             });
         }
@@ -202,14 +202,14 @@ internal partial class Program
         return true;
     }
 
-    static string AtLeastTwoOffAxisPattern(List<AssemblyFaceEvidence> members, double[] axis)
+    static string ClassifyCoplanarHolePattern(List<AssemblyFaceEvidence> members, double[] axis)
     {
         if (members.Count < 3)
         {
             return "coplanar_parallel_hole_pair";
         }
 
-        var center = LocalMean(members.Select(f => f.CenterMm));
+        var center = AveragePoints(members.Select(f => f.CenterMm));
         var radii = members.Select(f => Vec.Norm(Vec.Sub(f.CenterMm, center))).ToList();
         var avg = radii.Average();
         var spread = radii.Max(d => Math.Abs(d - avg));
@@ -238,7 +238,7 @@ internal partial class Program
         return normalized;
     }
 
-    static double[] LocalMean(IEnumerable<double[]> points)
+    static double[] AveragePoints(IEnumerable<double[]> points)
     {
         var list = points.Where(p => p.Length >= 3).ToList();
         return list.Count == 0

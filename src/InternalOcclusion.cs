@@ -7,7 +7,7 @@ using System.Linq.Expressions;
 
 internal partial class Program
 {
-    internal static Dictionary<string, List<string>> BuildGraph(
+    internal static Dictionary<string, List<string>> BuildMateGraph(
         List<AssemblyComponentSummary> components,
         List<AssemblyMateRelation> mates)
     {
@@ -162,12 +162,12 @@ internal partial class Program
         var targetArea = targetRect.AreaMm2;
         var occludedArea = targetArea <= 1e-9 ? 0.0 : ComputeRectangleUnionAreaInClip(blockerRects, targetRect);
         var ratio = targetArea <= 1e-9 ? 0.0 : occludedArea / targetArea;
-        const double ratioAcceleratedThreshold = 0.5;
+        const double occludedRatioThreshold = 0.5;
 
         return new InternalOcclusionDirectionAnalysis
         {
             Direction = direction.Name,
-            Occluded = ratio > ratioAcceleratedThreshold,
+            Occluded = ratio > occludedRatioThreshold,
             OcclusionRatio = Math.Round(ratio, 3),
             FirstHitComponents = firstHitByInstance.Values
                 .OrderBy(c => c.InstanceName, StringComparer.OrdinalIgnoreCase)
@@ -407,7 +407,7 @@ internal partial class Program
         _ => box.ZMax,
     };
 
-    internal static bool IsHouseOrCoverAssemblyComponent(AssemblyComponentSummary component) =>
+    internal static bool IsAssemblyContextOnlyComponent(AssemblyComponentSummary component) =>
         component.ReviewScope.Equals("assembly_context_only", StringComparison.OrdinalIgnoreCase)
         || ShouldReviewAssemblyComponent(component.Category, component.InstanceName, component.Path);
 
@@ -423,7 +423,7 @@ internal partial class Program
         };
     }
 
-    internal static bool IsAssemblyContextRole(AssemblyComponentSummary component) =>
+    internal static bool IsHousingOrInspectionCover(AssemblyComponentSummary component) =>
         component.Category is "housing" or "inspection_cover";
 
     internal static bool IsSameComponentReference(string nameA, string nameB, string pathA, string pathB)

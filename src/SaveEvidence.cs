@@ -52,7 +52,7 @@ partial class Program
         report.AssemblyFaces = BuildFaceInventory(evidence, report.AssemblyFrame, BuildFaceProcessMap(report.AssemblyFaceContacts));
         report.AssemblyMates = ReadAssemblyMates(doc);
         report.FeatureGraph = BuildMechanicalFeatureGraph(report.AssemblyFaces, report.AssemblyFaceContacts, report.AssemblyFrame);
-        report.SemanticFusionContract = Build();
+        report.SemanticFusionContract = BuildSemanticFusionContract();
 
         report.AssemblyComponents = isPart
             ? evidence.Select(c => BuildComponentSummary(c.Name, c.Path, c.BoundingBox, c.Bodies.Count, c.Faces.Count, c.Cylinders.Count)).ToList()
