@@ -222,8 +222,8 @@ internal partial class Program {
     internal static double[] ComponentTransformedPoint(object mathUtility, Component2 component, double[] pointMm)
     {
         var mathPoint = ((dynamic)mathUtility).CreatePoint(new double[] { pointMm[0] / 1000.0, pointMm[1] / 1000.0, pointMm[2] / 1000.0 });
-        var mathTransform = mathPoint.MultiplyTransform(component.Transform2);
-        double[] value = ToDoubleArray(mathTransform.ArrayData);
+        var transformedPoint = mathPoint.MultiplyTransform(component.Transform2);
+        double[] value = ToDoubleArray(transformedPoint.ArrayData);
         return value.Length >= 3 ? new[] { value[0] * 1000.0, value[1] * 1000.0, value[2] * 1000.0 } : pointMm;
     }
     internal static double[] ComponentTransformedBox(object mathUtility, Component2 component, double[] bboxMm)
@@ -274,8 +274,7 @@ internal partial class Program {
     {
         try
         {
-            var parsed = (swMateType_e)mateType;
-            return parsed.ToString();
+            return ((swMateType_e)mateType).ToString();
         }
         catch
         {
@@ -286,8 +285,7 @@ internal partial class Program {
     {
         try
         {
-            var parsed = (swMateAlign_e)alignment;
-            return parsed.ToString();
+            return ((swMateAlign_e)alignment).ToString();
         }
         catch
         {
@@ -299,16 +297,16 @@ internal partial class Program {
         var view = Vec.Normalize(viewDirection);
         var (a, b) = PlanarAxes(view);
         var corners = BoxCornerList(box);
-        var p1 = Extent1D(corners, a);
-        var p2 = Extent1D(corners, b);
-        var p3 = Extent1D(corners, view);
-        var depth = p3.Max + 30.0;
+        var aExtent = Extent1D(corners, a);
+        var bExtent = Extent1D(corners, b);
+        var viewExtent = Extent1D(corners, view);
+        var depth = viewExtent.Max + 30.0;
         for (var i = 0; i <= 8; i++)
         {
-            var u = Lerp(p1.Min, p1.Max, i / 8.0);
+            var u = Lerp(aExtent.Min, aExtent.Max, i / 8.0);
             for (var j = 0; j <= 8; j++)
             {
-                var v = Lerp(p2.Min, p2.Max, j / 8.0);
+                var v = Lerp(bExtent.Min, bExtent.Max, j / 8.0);
                 var origin = Vec.Add(Vec.Add(Vec.Mul(a, u), Vec.Mul(b, v)), Vec.Mul(view, depth));
                 yield return (origin, Vec.Mul(view, -1.0));
             }

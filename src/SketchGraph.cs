@@ -7,19 +7,19 @@ internal partial class Program
 {
 	internal static List<Canonical2DEdge> SelectOuterBoundaryEdges(List<Canonical2DEdge> edges)
 	{
-		List<Canonical2DEdge> valid = edges.Where((Canonical2DEdge e) => e.Start.Length >= 2 && e.End.Length >= 2).ToList();
+		List<Canonical2DEdge> valid = edges.Where(e => e.Start.Length >= 2 && e.End.Length >= 2).ToList();
 		if (valid.Count == 0)
 		{
 			return new List<Canonical2DEdge>();
 		}
-		List<double> xs = valid.SelectMany((Canonical2DEdge e) => new double[2] { e.Start[0], e.End[0] }).ToList();
-		List<double> ys = valid.SelectMany((Canonical2DEdge e) => new double[2] { e.Start[1], e.End[1] }).ToList();
+		List<double> xs = valid.SelectMany(e => new[] { e.Start[0], e.End[0] }).ToList();
+		List<double> ys = valid.SelectMany(e => new[] { e.Start[1], e.End[1] }).ToList();
 		double xmin = xs.Min();
 		double xmax = xs.Max();
 		double ymin = ys.Min();
 		double ymax = ys.Max();
 		double tol = 0.35;
-		return valid.Where((Canonical2DEdge e) => e.Type.Contains("line", StringComparison.OrdinalIgnoreCase)).Where((Canonical2DEdge e) => Distance(e.Start, e.End) > 1.0).Where((Canonical2DEdge e) => Math.Abs(e.Start[0] - xmin) <= tol && Math.Abs(e.End[0] - xmin) <= tol || Math.Abs(e.Start[0] - xmax) <= tol && Math.Abs(e.End[0] - xmax) <= tol || Math.Abs(e.Start[1] - ymin) <= tol && Math.Abs(e.End[1] - ymin) <= tol || (Math.Abs(e.Start[1] - ymax) <= tol && Math.Abs(e.End[1] - ymax) <= tol))
+		return valid.Where(e => e.Type.Contains("line", StringComparison.OrdinalIgnoreCase)).Where(e => Distance(e.Start, e.End) > 1.0).Where(e => Math.Abs(e.Start[0] - xmin) <= tol && Math.Abs(e.End[0] - xmin) <= tol || Math.Abs(e.Start[0] - xmax) <= tol && Math.Abs(e.End[0] - xmax) <= tol || Math.Abs(e.Start[1] - ymin) <= tol && Math.Abs(e.End[1] - ymin) <= tol || (Math.Abs(e.Start[1] - ymax) <= tol && Math.Abs(e.End[1] - ymax) <= tol))
 			.ToList();
 	}
 
@@ -117,7 +117,7 @@ internal partial class Program
 				Units = units,
 				Metadata = structureGraph.Source.Metadata
 			},
-			Relations = structureGraph.Relations.Select((Canonical2DRelation r) => new SketchRelation
+			Relations = structureGraph.Relations.Select(r => new SketchRelation
 			{
 				Type = r.Type,
 				A = r.A,
@@ -127,35 +127,35 @@ internal partial class Program
 		};
 		List<MergedSketchEdge> mergedEdges = MergeCoincidentEdges(structureGraph.Edges, vertexTolerance);
 		Dictionary<string, SketchVertex> vertexIndex = new Dictionary<string, SketchVertex>(StringComparer.OrdinalIgnoreCase);
-		foreach (MergedSketchEdge me in mergedEdges)
+		foreach (MergedSketchEdge mergedEdge in mergedEdges)
 		{
-			SketchVertex startVertex = GetOrAddVertex(me.Start, vertexTolerance, vertexIndex);
-			SketchVertex endVertex = GetOrAddVertex(me.End, vertexTolerance, vertexIndex);
+			SketchVertex startVertex = GetOrAddVertex(mergedEdge.Start, vertexTolerance, vertexIndex);
+			SketchVertex endVertex = GetOrAddVertex(mergedEdge.End, vertexTolerance, vertexIndex);
 			if (startVertex.Id == endVertex.Id)
 			{
 				continue;
 			}
-			double length = Math.Round(Distance(me.Start, me.End), 3);
+			double length = Math.Round(Distance(mergedEdge.Start, mergedEdge.End), 3);
 			SketchDrawableEdge drawableEdge = new SketchDrawableEdge
 			{
 				Id = $"sketch_edge_{sketch.Edges.Count + 1}",
-				SourceEdgeIds = me.SourceIds,
-				Type = me.Type,
+				SourceEdgeIds = mergedEdge.SourceIds,
+				Type = mergedEdge.Type,
 				StartVertex = startVertex.Id,
 				EndVertex = endVertex.Id,
 				Start = startVertex.Point,
 				End = endVertex.Point,
 				NormalizedStart = Array.Empty<double>(),
 				NormalizedEnd = Array.Empty<double>(),
-				Owner = me.Owner,
-				Role = me.Role,
+				Owner = mergedEdge.Owner,
+				Role = mergedEdge.Role,
 				Length = length,
-				Attributes = me.Attributes
+				Attributes = mergedEdge.Attributes
 			};
-			drawableEdge.Attributes["orientation"] = ClassifyOrientation(me.Start, me.End);
+			drawableEdge.Attributes["orientation"] = ClassifyOrientation(mergedEdge.Start, mergedEdge.End);
 			sketch.Edges.Add(drawableEdge);
 		}
-		sketch.Vertices = vertexIndex.Values.OrderBy((SketchVertex v) => v.Id, StringComparer.OrdinalIgnoreCase).ToList();
+		sketch.Vertices = vertexIndex.Values.OrderBy(v => v.Id, StringComparer.OrdinalIgnoreCase).ToList();
 		NormalizeSketchCoordinates(sketch);
 		sketch.Loops = BuildProfileLoops(sketch);
 		sketch.Paths = BuildSketchPaths(sketch);
@@ -167,7 +167,7 @@ internal partial class Program
 				Owner = region.Owner,
 				Role = region.Role,
 				SourceEdgeRefs = region.EdgeRefs,
-				LoopRefs = sketch.Loops.Where((SketchLoop loop) => loop.SourceEdgeRefs.Any((string id) => region.EdgeRefs.Contains(id, StringComparer.OrdinalIgnoreCase))).Select((SketchLoop loop) => loop.Id).Distinct(StringComparer.OrdinalIgnoreCase)
+				LoopRefs = sketch.Loops.Where(loop => loop.SourceEdgeRefs.Any(id => region.EdgeRefs.Contains(id, StringComparer.OrdinalIgnoreCase))).Select(loop => loop.Id).Distinct(StringComparer.OrdinalIgnoreCase)
 					.ToList()
 			});
 		}
@@ -204,10 +204,10 @@ internal partial class Program
 		{
 			return new List<SketchDimension>();
 		}
-		double minX = sketch.Vertices.Min((SketchVertex v) => v.Point[0]);
-		double maxX = sketch.Vertices.Max((SketchVertex v) => v.Point[0]);
-		double minY = sketch.Vertices.Min((SketchVertex v) => v.Point[1]);
-		double maxY = sketch.Vertices.Max((SketchVertex v) => v.Point[1]);
+		double minX = sketch.Vertices.Min(v => v.Point[0]);
+		double maxX = sketch.Vertices.Max(v => v.Point[0]);
+		double minY = sketch.Vertices.Min(v => v.Point[1]);
+		double maxY = sketch.Vertices.Max(v => v.Point[1]);
 		return new List<SketchDimension>
 		{
 			new SketchDimension
@@ -236,7 +236,7 @@ internal partial class Program
 	internal static List<MergedSketchEdge> MergeCoincidentEdges(List<Canonical2DEdge> edges, double tolerance)
 	{
 		List<MergedSketchEdge> merged = new List<MergedSketchEdge>();
-		foreach (Canonical2DEdge edge in edges.Where((Canonical2DEdge e) => e.Start.Length >= 2 && e.End.Length >= 2))
+		foreach (Canonical2DEdge edge in edges.Where(e => e.Start.Length >= 2 && e.End.Length >= 2))
 		{
 			double[] start = SnapPoint(edge.Start, tolerance);
 			double[] end = SnapPoint(edge.End, tolerance);
@@ -247,7 +247,7 @@ internal partial class Program
 			string startKey = PointKey(start);
 			string endKey = PointKey(end);
 			string key = ((string.CompareOrdinal(startKey, endKey) <= 0) ? (startKey + "|" + endKey) : (endKey + "|" + startKey));
-			MergedSketchEdge? existing = merged.FirstOrDefault((MergedSketchEdge item) => item.Key == key && string.Equals(item.Owner, edge.Owner, StringComparison.OrdinalIgnoreCase));
+			MergedSketchEdge? existing = merged.FirstOrDefault(item => item.Key == key && string.Equals(item.Owner, edge.Owner, StringComparison.OrdinalIgnoreCase));
 			if (existing != null)
 			{
 				existing.SourceIds.Add(edge.Id);
@@ -274,7 +274,7 @@ internal partial class Program
 		{
 			return Array.Empty<double>();
 		}
-		return new double[2]
+		return new[]
 		{
 			Math.Round(Math.Round(point[0] / tolerance) * tolerance, 3),
 			Math.Round(Math.Round(point[1] / tolerance) * tolerance, 3)
@@ -311,20 +311,20 @@ internal partial class Program
 		{
 			return;
 		}
-		double minX = sketch.Vertices.Min((SketchVertex v) => v.Point[0]);
-		double maxX = sketch.Vertices.Max((SketchVertex v) => v.Point[0]);
-		double minY = sketch.Vertices.Min((SketchVertex v) => v.Point[1]);
-		double maxY = sketch.Vertices.Max((SketchVertex v) => v.Point[1]);
+		double minX = sketch.Vertices.Min(v => v.Point[0]);
+		double maxX = sketch.Vertices.Max(v => v.Point[0]);
+		double minY = sketch.Vertices.Min(v => v.Point[1]);
+		double maxY = sketch.Vertices.Max(v => v.Point[1]);
 		double scale = Math.Max(Math.Max(maxX - minX, maxY - minY), 1E-06);
 		foreach (SketchVertex vertex in sketch.Vertices)
 		{
-			vertex.NormalizedPoint = new double[2]
+			vertex.NormalizedPoint = new[]
 			{
 				Math.Round((vertex.Point[0] - minX) / scale, 6),
 				Math.Round((vertex.Point[1] - minY) / scale, 6)
 			};
 		}
-		Dictionary<string, SketchVertex> vertexById = sketch.Vertices.ToDictionary((SketchVertex v) => v.Id, StringComparer.OrdinalIgnoreCase);
+		Dictionary<string, SketchVertex> vertexById = sketch.Vertices.ToDictionary(v => v.Id, StringComparer.OrdinalIgnoreCase);
 		foreach (SketchDrawableEdge edge in sketch.Edges)
 		{
 			edge.NormalizedStart = (vertexById.TryGetValue(edge.StartVertex, out SketchVertex? startVertex) ? startVertex.NormalizedPoint : Array.Empty<double>());
@@ -335,15 +335,15 @@ internal partial class Program
 	internal static List<SketchPath> BuildSketchPaths(Canonical2DSketchGraph sketch)
 	{
 		List<SketchPath> paths = new List<SketchPath>();
-		Dictionary<string, SketchDrawableEdge> edgeById = sketch.Edges.ToDictionary((SketchDrawableEdge e) => e.Id, StringComparer.OrdinalIgnoreCase);
-		Dictionary<string, SketchVertex> vertexById = sketch.Vertices.ToDictionary((SketchVertex v) => v.Id, StringComparer.OrdinalIgnoreCase);
+		Dictionary<string, SketchDrawableEdge> edgeById = sketch.Edges.ToDictionary(e => e.Id, StringComparer.OrdinalIgnoreCase);
+		Dictionary<string, SketchVertex> vertexById = sketch.Vertices.ToDictionary(v => v.Id, StringComparer.OrdinalIgnoreCase);
 		Dictionary<string, List<SketchDrawableEdge>> adjacency = new Dictionary<string, List<SketchDrawableEdge>>(StringComparer.OrdinalIgnoreCase);
 		foreach (SketchDrawableEdge edge in sketch.Edges)
 		{
 			AddAdjacency(edge.StartVertex, edge);
 			AddAdjacency(edge.EndVertex, edge);
 		}
-		HashSet<string> remaining = new(sketch.Edges.Select((SketchDrawableEdge e) => e.Id), StringComparer.OrdinalIgnoreCase);
+		HashSet<string> remaining = new(sketch.Edges.Select(e => e.Id), StringComparer.OrdinalIgnoreCase);
 		while (remaining.Count > 0)
 		{
 			List<SketchDrawableEdge> component = CollectConnectedEdges(edgeById[remaining.First()], adjacency, remaining);
@@ -361,16 +361,16 @@ internal partial class Program
 			paths.Add(new SketchPath
 			{
 				Id = $"path_{paths.Count + 1}",
-				EdgeRefs = ordered.Select((SketchDrawableEdge e) => e.Id).ToList(),
-				SourceEdgeRefs = ordered.SelectMany((SketchDrawableEdge e) => e.SourceEdgeIds).Distinct(StringComparer.OrdinalIgnoreCase)
+				EdgeRefs = ordered.Select(e => e.Id).ToList(),
+				SourceEdgeRefs = ordered.SelectMany(e => e.SourceEdgeIds).Distinct(StringComparer.OrdinalIgnoreCase)
 					.ToList(),
 				VertexRefs = vertexRefs,
-				Polyline = vertexRefs.Where(vertexById.ContainsKey).Select((string id) => vertexById[id].Point).ToList(),
+				Polyline = vertexRefs.Where(vertexById.ContainsKey).Select(id => vertexById[id].Point).ToList(),
 				Closed = closed,
 				Role = (closed ? "closed_drawable_contour" : "open_drawable_contour")
 			});
 		}
-		return paths.OrderByDescending((SketchPath p) => p.EdgeRefs.Count).ThenBy((SketchPath p) => p.Id, StringComparer.OrdinalIgnoreCase).ToList();
+		return paths.OrderByDescending(p => p.EdgeRefs.Count).ThenBy(p => p.Id, StringComparer.OrdinalIgnoreCase).ToList();
 
 		void AddAdjacency(string vertexId, SketchDrawableEdge edge)
 		{
@@ -393,7 +393,7 @@ internal partial class Program
 		{
 			SketchDrawableEdge current = queue.Dequeue();
 			component.Add(current);
-			string[] endpoints = new string[2] { current.StartVertex, current.EndVertex };
+			string[] endpoints = new[] { current.StartVertex, current.EndVertex };
 			foreach (string key in endpoints)
 			{
 				if (!adjacency.TryGetValue(key, out var neighbours))
@@ -414,19 +414,19 @@ internal partial class Program
 
 	internal static List<SketchDrawableEdge> OrderEdgesIntoChain(List<SketchDrawableEdge> component, Dictionary<string, List<SketchDrawableEdge>> adjacency)
 	{
-		HashSet<string> edgeSet = component.Select((SketchDrawableEdge e) => e.Id).ToHashSet(StringComparer.OrdinalIgnoreCase);
-		string startVertex = (from g in component.SelectMany((SketchDrawableEdge e) => new string[2] { e.StartVertex, e.EndVertex }).GroupBy((string v) => v, StringComparer.OrdinalIgnoreCase)
+		HashSet<string> edgeSet = component.Select(e => e.Id).ToHashSet(StringComparer.OrdinalIgnoreCase);
+		string startVertex = (from g in component.SelectMany(e => new[] { e.StartVertex, e.EndVertex }).GroupBy(v => v, StringComparer.OrdinalIgnoreCase)
 			where g.Count() == 1
-			select g.Key).OrderBy((string v) => v, StringComparer.OrdinalIgnoreCase).FirstOrDefault() ?? component[0].StartVertex;
+			select g.Key).OrderBy(v => v, StringComparer.OrdinalIgnoreCase).FirstOrDefault() ?? component[0].StartVertex;
 		List<SketchDrawableEdge> ordered = new List<SketchDrawableEdge>();
 		HashSet<string> used = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 		string currentVertex = startVertex;
 		while (used.Count < component.Count)
 		{
-			SketchDrawableEdge? next = (adjacency.TryGetValue(currentVertex, out List<SketchDrawableEdge>? candidates) ? candidates.FirstOrDefault((SketchDrawableEdge e) => edgeSet.Contains(e.Id) && !used.Contains(e.Id)) : null);
+			SketchDrawableEdge? next = (adjacency.TryGetValue(currentVertex, out List<SketchDrawableEdge>? candidates) ? candidates.FirstOrDefault(e => edgeSet.Contains(e.Id) && !used.Contains(e.Id)) : null);
 			if (next == null)
 			{
-				next = component.FirstOrDefault((SketchDrawableEdge e) => !used.Contains(e.Id));
+				next = component.FirstOrDefault(e => !used.Contains(e.Id));
 			}
 			if (next == null)
 			{
