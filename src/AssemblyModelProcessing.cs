@@ -3,7 +3,7 @@ internal static class AssemblyModelProcessing
     public static List<ComponentHighlightImageRequest> BuildComponentHighlightImageRequests(SectionBrepReport report)
     {
         var componentsById = report.AssemblyComponents.ToDictionary(component => component.Id, StringComparer.OrdinalIgnoreCase);
-        var requests = report.PartImagePlan
+        return report.PartImagePlan
             .Where(item => !string.IsNullOrWhiteSpace(item.ComponentId))
             .Where(item => IsTopLevelAssemblyComponent(item.InstanceName))
             .GroupBy(item => item.ComponentId, StringComparer.OrdinalIgnoreCase)
@@ -25,7 +25,6 @@ internal static class AssemblyModelProcessing
                 }
             })
             .ToList();
-        return requests;
     }
 
     private static bool IsTopLevelAssemblyComponent(string instanceName)
@@ -384,9 +383,9 @@ internal static class AssemblyModelProcessing
         {
             return true;
         }
-        var ai = ContactAxialInterval(a, axis);
-        var bi = ContactAxialInterval(b, axis);
-        if (ai is null || bi is null)
+        var intervalA = ContactAxialInterval(a, axis);
+        var intervalB = ContactAxialInterval(b, axis);
+        if (intervalA is null || intervalB is null)
         {
             return true;
         }
@@ -395,7 +394,7 @@ internal static class AssemblyModelProcessing
             .DefaultIfEmpty(1)
             .Average();
         var tolerance = Math.Max(0.5, radius * 0.03);
-        return ai.Value.Min <= bi.Value.Max + tolerance && bi.Value.Min <= ai.Value.Max + tolerance;
+        return intervalA.Value.Min <= intervalB.Value.Max + tolerance && intervalB.Value.Min <= intervalA.Value.Max + tolerance;
     }
 
     private static (double Min, double Max)? ContactAxialInterval(AssemblyFaceContactEvidence contact, double[] axis)
@@ -786,13 +785,12 @@ internal static class AssemblyModelProcessing
         var componentCenter = BoxCenter(component.BBoxMm);
         var assemblyCenter = BoxCenter(assemblyBox);
         var raw = componentCenter.Zip(assemblyCenter, (a, b) => a - b).ToArray();
-        var direction = Vec.Normalize(new[]
+        return Vec.Normalize(new[]
         {
             ResolveComponentDirectionSign(raw[0], 0, component, assemblyBox),
             ResolveComponentDirectionSign(raw[1], 1, component, assemblyBox),
             ResolveComponentDirectionSign(raw[2], 2, component, assemblyBox)
         });
-        return direction;
     }
 
     private static double[] UnionBoxes(IEnumerable<double[]> boxes)

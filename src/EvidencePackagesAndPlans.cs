@@ -25,7 +25,7 @@ internal partial class Program
             return false;
         }
 
-        string lowerCategory = $"{category} {lower}".ToLowerInvariant();
+        string categoryAndName = $"{category} {lower}".ToLowerInvariant();
         switch (category)
         {
             case "bearing":
@@ -34,11 +34,9 @@ internal partial class Program
             case "purchased_motor_reducer_assembly":
             case "user_purchased_component":
                 return true;
-            default:
-                break;
         }
 
-        return ContainsAny(lowerCategory,
+        return ContainsAny(categoryAndName,
             "bearing",
             "motor",
             "servo",
@@ -136,7 +134,7 @@ internal partial class Program
 
     internal static List<PartImagePlanItem> BuildPartImagePlans(List<AssemblyComponentSummary> components, string brepSource)
     {
-        bool isDirectPart = brepSource.Equals("part_brep_direct", StringComparison.OrdinalIgnoreCase);
+        bool isDirectPart = brepSource.Equals(PartModelProcessing.DirectPartBrepSource, StringComparison.OrdinalIgnoreCase);
         return components
             .Where(c => c.ReviewScope.Equals("part_design_required", StringComparison.OrdinalIgnoreCase))
             .Select(c => new PartImagePlanItem
@@ -344,13 +342,13 @@ internal partial class Program
             .ToList();
         bool IsGroupMember(string name) => internalRoots.Any(root => IsSameOrSubInstance(name, root));
 
-        List<string> groupRoots = byName.Keys
-            .Where(name => internalRoots.Any(root => IsSameOrSubInstance(name, root)))
+        List<string> groupMemberNames = byName.Keys
+            .Where(IsGroupMember)
             .OrderBy(name => name, StringComparer.OrdinalIgnoreCase)
             .ToList();
-        foreach (string rootName in groupRoots)
+        foreach (string memberName in groupMemberNames)
         {
-            if (!relationGraph.TryGetValue(rootName, out List<string>? neighbors))
+            if (!relationGraph.TryGetValue(memberName, out List<string>? neighbors))
             {
                 continue;
             }
@@ -380,9 +378,9 @@ internal partial class Program
 
     internal static bool ShouldBuildInternalOcclusionContext(AssemblyComponentSummary component, Box? assemblyBox)
     {
-        bool purchasedInternalScope = IsPurchasedComponent(component);
+        bool isPurchased = IsPurchasedComponent(component);
         if (!component.ReviewScope.Equals("part_design_required", StringComparison.OrdinalIgnoreCase)
-            && !purchasedInternalScope)
+            && !isPurchased)
         {
             return false;
         }
@@ -392,7 +390,7 @@ internal partial class Program
             return false;
         }
 
-        if (!purchasedInternalScope && assemblyBox is Box assembly)
+        if (!isPurchased && assemblyBox is Box assembly)
         {
             double assemblyVolume = GetBoxVolume(assembly);
             double componentVolume = GetBoxVolume(box);
@@ -417,8 +415,6 @@ internal partial class Program
             case "purchased_motor":
             case "purchased_reducer":
                 return true;
-            default:
-                break;
         }
 
         return component.Category.Equals("purchased_motor_reducer_assembly", StringComparison.OrdinalIgnoreCase)

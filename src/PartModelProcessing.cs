@@ -134,12 +134,12 @@ internal static class PartModelProcessing
             return false;
         }
 
-        var radii = coaxialFaces
+        var distinctRadiusCount = coaxialFaces
             .Where(face => face.RadiusMm > 0)
             .Select(face => Math.Round(face.RadiusMm, 1))
             .Distinct()
             .Count();
-        if (radii >= 2)
+        if (distinctRadiusCount >= 2)
         {
             return true;
         }
@@ -237,9 +237,9 @@ internal static class PartModelProcessing
             var projection = ProjectBox(targetBox, direction);
             var blockers = new List<(string Ref, double Score)>();
             var score = (maxTargetArea - projection.Area) / maxTargetArea * (isPlanarTarget ? 0.08 : 0.35);
-            var direct = direction.Select(Math.Abs).ToArray();
-            var largest = Math.Max(direct[0], Math.Max(direct[1], direct[2]));
-            var smallest = Math.Min(direct[0], Math.Min(direct[1], direct[2]));
+            var absDirection = direction.Select(Math.Abs).ToArray();
+            var largest = Math.Max(absDirection[0], Math.Max(absDirection[1], absDirection[2]));
+            var smallest = Math.Min(absDirection[0], Math.Min(absDirection[1], absDirection[2]));
             score += (largest - smallest) / Math.Max(largest, 0.001) * (isPlanarTarget ? 0.04 : 0.25);
             score += PreferredViewSidePenalty(direction, preferredViewSide, isPlanarTarget);
             score += StableNonPlanarAzimuthPenalty(feature, targetFaces, direction, preferredViewSide, isPlanarTarget);
@@ -306,14 +306,14 @@ internal static class PartModelProcessing
         }
 
         var componentBox = UnionBoxes(componentFaces.Select(face => face.BBoxMm));
-        var part = BoxCenter(targetBox);
+        var targetCenter = BoxCenter(targetBox);
         var componentCenter = BoxCenter(componentBox);
-        if (part.Length < 3 || componentCenter.Length < 3 || componentBox.Length < 6)
+        if (targetCenter.Length < 3 || componentCenter.Length < 3 || componentBox.Length < 6)
         {
             return Array.Empty<double>();
         }
 
-        var deltaY = part[1] - componentCenter[1];
+        var deltaY = targetCenter[1] - componentCenter[1];
         if (Math.Abs(deltaY) < 0.001)
         {
             return Array.Empty<double>();
@@ -458,19 +458,19 @@ internal static class PartModelProcessing
 
     private static double[] UnionBoxes(IEnumerable<double[]> boxes)
     {
-        var parsed = boxes.Where(box => box.Length >= 6).ToList();
-        if (parsed.Count == 0)
+        var valid = boxes.Where(box => box.Length >= 6).ToList();
+        if (valid.Count == 0)
         {
             return Array.Empty<double>();
         }
         return new[]
         {
-            parsed.Min(box => box[0]),
-            parsed.Min(box => box[1]),
-            parsed.Min(box => box[2]),
-            parsed.Max(box => box[3]),
-            parsed.Max(box => box[4]),
-            parsed.Max(box => box[5])
+            valid.Min(box => box[0]),
+            valid.Min(box => box[1]),
+            valid.Min(box => box[2]),
+            valid.Max(box => box[3]),
+            valid.Max(box => box[4]),
+            valid.Max(box => box[5])
         };
     }
 
