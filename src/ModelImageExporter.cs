@@ -11,7 +11,7 @@ using SolidWorks.Interop.swconst;
 
 internal static class ModelImageExporter
 {
-    private const int PartDoc = (int)swDocumentTypes_e.swDocPART;
+    private const int PartDocType = (int)swDocumentTypes_e.swDocPART;
     private const int AssemblyDocType = (int)swDocumentTypes_e.swDocASSEMBLY;
     private const int Silent = (int)swOpenDocOptions_e.swOpenDocOptions_Silent;
     private const int ReadOnly = (int)swOpenDocOptions_e.swOpenDocOptions_ReadOnly;
@@ -199,7 +199,7 @@ internal static class ModelImageExporter
         warnings = 0;
         var title = Path.GetFileName(modelPath);
         var isAssembly = Path.GetExtension(modelPath).Equals(".SLDASM", StringComparison.OrdinalIgnoreCase);
-        var docType = isAssembly ? AssemblyDocType : PartDoc;
+        var docType = isAssembly ? AssemblyDocType : PartDocType;
         if (!isAssembly)
         {
             TryCloseOpenPartDocument(sw, modelPath, title, log);
@@ -720,7 +720,7 @@ internal static class ModelImageExporter
         var selectedFaces = new List<Face2>();
         try
         {
-            if (doc is not SolidWorks.Interop.sldworks.PartDoc)
+            if (doc is not PartDoc)
             {
                 throw new InvalidOperationException("Feature highlight images currently require a direct part document.");
             }
@@ -853,9 +853,9 @@ internal static class ModelImageExporter
                 throw new InvalidOperationException("Interface highlight images require an assembly document.");
             }
 
-            var component = FindComponent(doc, request.ComponentA.InstanceName, request.ComponentA.ComponentPath)
+            var componentA = FindComponent(doc, request.ComponentA.InstanceName, request.ComponentA.ComponentPath)
                 ?? throw new InvalidOperationException("Component A not found: " + request.ComponentA.InstanceName);
-            var component2 = FindComponent(doc, request.ComponentB.InstanceName, request.ComponentB.ComponentPath)
+            var componentB = FindComponent(doc, request.ComponentB.InstanceName, request.ComponentB.ComponentPath)
                 ?? throw new InvalidOperationException("Component B not found: " + request.ComponentB.InstanceName);
             if (request.ShowComponents.Count > 0)
             {
@@ -883,8 +883,8 @@ internal static class ModelImageExporter
                 : new List<Face2>();
             if (selectedFaces.Count == 0)
             {
-                selectedFaces.AddRange(ResolveAssemblyComponentFaces(component, request.FaceAIndices, log, request.InterfaceId + ":A"));
-                selectedFaces.AddRange(ResolveAssemblyComponentFaces(component2, request.FaceBIndices, log, request.InterfaceId + ":B"));
+                selectedFaces.AddRange(ResolveAssemblyComponentFaces(componentA, request.FaceAIndices, log, request.InterfaceId + ":A"));
+                selectedFaces.AddRange(ResolveAssemblyComponentFaces(componentB, request.FaceBIndices, log, request.InterfaceId + ":B"));
             }
             else
             {
@@ -1231,8 +1231,7 @@ internal static class ModelImageExporter
 
         try
         {
-            var selectionObject = doc.SelectionManager;
-            if (selectionObject is SelectionMgr selectionManager)
+            if (doc.SelectionManager is SelectionMgr selectionManager)
             {
                 var count = Safe(() => selectionManager.GetSelectedObjectCount2(-1), selected);
                 parts.Add($"selection_count={count}");
@@ -2041,30 +2040,30 @@ internal static class ModelImageExporter
         }
 
         var refPlanes = new List<(Feature Feature, string Name)>();
-        Feature? f = null;
+        Feature? feature = null;
         try
         {
-            f = doc.FirstFeature() as Feature;
+            feature = doc.FirstFeature() as Feature;
         }
         catch
         {
-            f = null;
+            feature = null;
         }
 
-        while (f is not null)
+        while (feature is not null)
         {
             var typeName = "";
             var name = "";
-            try { typeName = f.GetTypeName2(); } catch { }
-            try { name = f.Name; } catch { }
+            try { typeName = feature.GetTypeName2(); } catch { }
+            try { name = feature.Name; } catch { }
             if (typeName.Equals("RefPlane", StringComparison.OrdinalIgnoreCase) && !string.IsNullOrWhiteSpace(name))
             {
-                refPlanes.Add((f, name));
+                refPlanes.Add((feature, name));
             }
 
             try
             {
-                f = f.GetNextFeature() as Feature;
+                feature = feature.GetNextFeature() as Feature;
             }
             catch
             {
@@ -2256,7 +2255,7 @@ internal static class ModelImageExporter
         object mathUtility,
         IReadOnlyList<double> preferredDirection,
         Action<string, string> log,
-        string featureId)
+        string scope)
     {
         if (preferredDirection.Count < 3)
         {
@@ -2267,7 +2266,7 @@ internal static class ModelImageExporter
         {
             if ((doc.IActiveView ?? doc.ActiveView as ModelView) is not ModelView activeView)
             {
-                log("image_custom_oblique_view_unavailable", featureId + "; active view is null");
+                log("image_custom_oblique_view_unavailable", scope + "; active view is null");
                 return false;
             }
 
@@ -2304,12 +2303,12 @@ internal static class ModelImageExporter
             var transform = (object)dynamicMathUtility.CreateTransform(values);
             activeView.Orientation3 = (MathTransform)transform;
             doc.GraphicsRedraw2();
-            log("image_custom_oblique_view_applied", $"{featureId}; camera_direction=[{FormatVector(cameraDirection)}]; solidworks_view_direction=[{FormatVector(viewDirection)}]");
+            log("image_custom_oblique_view_applied", $"{scope}; camera_direction=[{FormatVector(cameraDirection)}]; solidworks_view_direction=[{FormatVector(viewDirection)}]");
             return true;
         }
         catch (Exception ex)
         {
-            log("image_custom_oblique_view_failed", featureId + "; " + ex.Message);
+            log("image_custom_oblique_view_failed", scope + "; " + ex.Message);
             return false;
         }
     }
