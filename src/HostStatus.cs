@@ -187,7 +187,7 @@ partial class Program
     {
         try
         {
-            if (!File.Exists(Path.Combine(outputDir, "sectionBrepV31.valid.marker")) ||
+            if (!File.Exists(Path.Combine(outputDir, SectionCacheMarkerName)) ||
                 ReadFirstExportStatus(exportingPath, runningPath, statusPath) is not { } export)
             {
                 return false;
