@@ -7,10 +7,6 @@ using System.Text.Json.Serialization;
 using SolidWorks.Interop.sldworks;
 using SolidWorks.Interop.swconst;
 
-internal partial class Program
-{
-}
-
 internal sealed class FaceHighlightExportPlan
 {
     [JsonPropertyName("schema")]
