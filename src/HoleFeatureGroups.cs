@@ -282,12 +282,7 @@ internal partial class Program
             return "none";
         }
 
-        var normalized = Vec.Normalize(axis);
-        if (normalized[0] < -1e-4 || (Math.Abs(normalized[0]) < 1e-4 && normalized[1] < -1e-4) || (Math.Abs(normalized[0]) < 1e-4 && Math.Abs(normalized[1]) < 1e-4 && normalized[2] < -1e-4))
-        {
-            normalized = Vec.Mul(normalized, -1.0);
-        }
-
+        var normalized = CanonicalAxis(axis);
         return $"{Math.Round(normalized[0], 2)}_{Math.Round(normalized[1], 2)}_{Math.Round(normalized[2], 2)}";
     }
 
