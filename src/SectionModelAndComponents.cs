@@ -290,8 +290,8 @@ internal partial class Program
                 continue;
             }
             var category = IsUserPurchasedComponent(name, path, purchasedComponentHints) ? "user_purchased_component" : ClassifyComponent(name, path);
-            var reviewScope = ShouldReviewAssemblyComponent(category, name, path) ? "assembly_context_only" : "part_design_required";
             var isAssemblyContextOnly = ShouldReviewAssemblyComponent(category, name, path);
+            var reviewScope = isAssemblyContextOnly ? "assembly_context_only" : "part_design_required";
             var isExternalInterfaceComponent = IsUserPurchasedComponent(name, path, externalInterfaceRoots);
             log("enumerate_component", $"{index}/{enumeratedCount} {BuildDisplayName(name, path)} category={category} review_scope={reviewScope}");
             var evidence = new ComponentEvidence
