@@ -256,21 +256,22 @@ internal static class ModelImageExporter
 
     private static ModelImageViewExport ExportView(ModelDoc2 doc, string requestedView, string outputDir, Action<string, string> log)
     {
-        var spec = NormalizeViewSpec(requestedView);
+        var spec = TryNormalizeViewSpec(requestedView);
         var result = new ModelImageViewExport
         {
             ImageKind = "standard_model_view",
             EvidenceFamily = "model_overview",
             EvidencePurpose = "global_shape_overview",
             RequestedView = requestedView,
-            ViewName = spec.Name,
-            SolidWorksNamedView = spec.NamedView,
-            SolidWorksViewId = spec.ViewId,
+            ViewName = spec?.Name ?? SanitizeFileName(requestedView),
+            SolidWorksNamedView = spec?.NamedView ?? "",
+            SolidWorksViewId = spec?.ViewId ?? 0,
             StartedAt = DateTimeOffset.Now
         };
 
         try
         {
+            spec ??= NormalizeViewSpec(requestedView);
             log("image_show_named_view", spec.Name);
             doc.ShowNamedView2(spec.NamedView, spec.ViewId);
             doc.ViewZoomtofit2();
@@ -309,25 +310,26 @@ internal static class ModelImageExporter
         string outputDir,
         Action<string, string> log)
     {
-        var request = ParseSectionViewRequest(requestedSectionView, offsetMm);
-        var planeKey = request.PlaneKey;
+        var planeKey = "";
         var result = new ModelImageViewExport
         {
             ImageKind = "section_model_view",
             EvidenceFamily = "model_section",
             EvidencePurpose = "internal_structure_overview",
             RequestedView = requestedSectionView,
-            ViewName = string.IsNullOrWhiteSpace(request.Label) ? "section_" + planeKey : "section_" + request.Label,
-            SectionPlaneKey = planeKey,
-            SectionOffsetMm = request.OffsetMm,
-            SectionTarget = request.Target,
-            SectionReason = request.Reason,
             StartedAt = DateTimeOffset.Now
         };
 
         ModelViewManager? viewManager = null;
         try
         {
+            var request = ParseSectionViewRequest(requestedSectionView, offsetMm);
+            planeKey = request.PlaneKey;
+            result.ViewName = string.IsNullOrWhiteSpace(request.Label) ? "section_" + planeKey : "section_" + request.Label;
+            result.SectionPlaneKey = planeKey;
+            result.SectionOffsetMm = request.OffsetMm;
+            result.SectionTarget = request.Target;
+            result.SectionReason = request.Reason;
             ClearNativeSelectionHighlight(doc, log, "section_start:" + planeKey);
             viewManager = doc.ModelViewManager
                 ?? throw new InvalidOperationException("ModelViewManager is null.");
@@ -2455,7 +2457,7 @@ internal static class ModelImageExporter
         {
             planeKey = raw[..offsetSeparator];
             var offsetText = raw[(offsetSeparator + 1)..];
-            if (!double.TryParse(offsetText, out offset))
+            if (!double.TryParse(offsetText, NumberStyles.Float, CultureInfo.InvariantCulture, out offset))
             {
                 throw new ArgumentException("Invalid section offset in `" + requestedSectionView + "`.");
             }

@@ -1,3 +1,6 @@
+using System.Globalization;
+using SolidWorks.Interop.sldworks;
+
 public class ImageExportTests
 {
     [Fact]
@@ -23,5 +26,35 @@ public class ImageExportTests
         var markdown = File.ReadAllText(Path.Combine(output, "sectionBrepReport.md"));
         Assert.Contains("## Model Images", markdown);
         Assert.Contains("- isometric: ok=True", markdown);
+    }
+
+    [Fact]
+    public void AnUnknownViewOrABadSectionRequestFailsOnlyItsOwnImageAndOffsetsReadTheSameInEveryCulture()
+    {
+        var folder = TestModels.NewFolder();
+        var model = TestModels.Write(folder, "flange.SLDPRT", new { bodies = new[] { TestModels.Tube("flange", [0, 0, 0], 0.02, 0.05, 0.03) } });
+        var commaCulture = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+        commaCulture.NumberFormat.NumberDecimalSeparator = ",";
+        commaCulture.NumberFormat.NumberGroupSeparator = ".";
+        var previous = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = commaCulture;
+        try
+        {
+            var report = ModelImageExporter.Export(
+                new SldWorks(), model, Path.Combine(folder, "images"), ["oblique", "front"], ["front@x", "front@12.5"], 0,
+                [], [], [], [], (_, _) => { });
+
+            Assert.Equal(4, report.Views.Count);
+            Assert.Contains("Unsupported image view", report.Views[0].Message);
+            Assert.True(report.Views[1].Ok);
+            Assert.Contains("Invalid section offset", report.Views[2].Message);
+            Assert.True(report.Views[3].Ok);
+            Assert.Equal(12.5, report.Views[3].SectionOffsetMm);
+            Assert.Equal("section_front_12p5", report.Views[3].ViewName);
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = previous;
+        }
     }
 }
