@@ -38,6 +38,12 @@ internal static partial class ConsoleOutput
             WriteFilteredText(value ?? "");
         }
 
+        // TextWriter writes WriteLine()'s new line as one char array: kept whole, its CR and LF make one break.
+        public override void Write(char[] buffer, int index, int count)
+        {
+            WriteFilteredText(new string(buffer, index, count));
+        }
+
         public override void WriteLine(string? value)
         {
             WriteFilteredText((value ?? "") + NewLine);
@@ -54,10 +60,9 @@ internal static partial class ConsoleOutput
             _inner.Flush();
         }
 
+        // base.Close runs Dispose(true), which flushes and disposes the inner writer once.
         public override void Close()
         {
-            Flush();
-            _inner.Close();
             base.Close();
         }
 
