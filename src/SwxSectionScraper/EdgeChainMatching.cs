@@ -62,7 +62,7 @@ internal static class EdgeChainMatching
 
         foreach (var property in target.GetType().GetProperties())
         {
-            if (!property.Name.Contains("ID", StringComparison.OrdinalIgnoreCase) &&
+            if (!property.Name.Contains("ID", StringComparison.Ordinal) &&
                 !property.Name.Contains("ComponentId", StringComparison.OrdinalIgnoreCase))
             {
                 continue;

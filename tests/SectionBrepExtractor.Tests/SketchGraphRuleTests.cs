@@ -19,4 +19,11 @@ public class SketchGraphRuleTests
         Assert.Equal(["v1", "v2", "v3"], path.VertexRefs);
         Assert.False(path.Closed);
     }
+
+    [Fact]
+    public void AnEdgeIdIsReadFromAnIdPropertyAndNotFromWordsThatHoldTheLettersId()
+    {
+        Assert.Equal(7, SwxSectionScraper.EdgeChainMatching.TryGetIdLikeProperty(new { Width = 5, Hidden = 1, ID = 7 }));
+        Assert.Equal(3, SwxSectionScraper.EdgeChainMatching.TryGetIdLikeProperty(new { Valid = 1, ComponentId = 3 }));
+    }
 }
