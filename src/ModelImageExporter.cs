@@ -1686,7 +1686,7 @@ internal static class ModelImageExporter
             var blockerProjected = ProjectBoxForContext(blockerBox, direction);
             var blockerDepthCenter = (blockerProjected.MinDepth + blockerProjected.MaxDepth) / 2.0;
             var targetDepthCenter = (targetProjected.MinDepth + targetProjected.MaxDepth) / 2.0;
-            if (blockerDepthCenter >= targetDepthCenter)
+            if (blockerDepthCenter <= targetDepthCenter)
             {
                 continue;
             }

@@ -57,4 +57,23 @@ public class ImageExportTests
             CultureInfo.CurrentCulture = previous;
         }
     }
+
+    [Fact]
+    public void AContextViewLooksAtItsTargetFromTheSideThatItsShownNeighbourDoesNotCover()
+    {
+        var folder = TestModels.NewFolder();
+        var model = TestModels.Gearbox(folder);
+        var sleeve = new ComponentImageRef { ComponentId = "sleeve_1", InstanceName = "sleeve-1", BBoxMm = [0, 0, 0, 10, 10, 10] };
+        var bearing = new ComponentImageRef { ComponentId = "bearing_1", InstanceName = "bearing-1", BBoxMm = [10, 0, 0, 30, 10, 10] };
+        var request = new ComponentContextImageRequest
+        {
+            GroupId = "group", TargetComponentId = "sleeve_1", TargetInstanceName = "sleeve-1",
+            TargetComponentPath = Path.Combine(folder, "sleeve.SLDPRT"), ShowComponents = [sleeve], PreserveComponents = [bearing],
+        };
+
+        var report = ModelImageExporter.Export(new SldWorks(), model, Path.Combine(folder, "images"), [], [], 0, [], [], [], [request], (_, _) => { });
+
+        var view = Assert.Single(report.Views);
+        Assert.True(view.HighlightViewDirectionMm[0] < 0, view.Message);
+    }
 }
