@@ -271,7 +271,7 @@ internal static class ModelImageExporter
 
         try
         {
-            spec ??= NormalizeViewSpec(requestedView);
+            spec ??= NormalizeViewSpec(requestedView); // an unknown view throws here and fails this image only
             log("image_show_named_view", spec.Name);
             doc.ShowNamedView2(spec.NamedView, spec.ViewId);
             doc.ViewZoomtofit2();
